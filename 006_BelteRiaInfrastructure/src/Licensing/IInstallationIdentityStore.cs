@@ -1,0 +1,17 @@
+namespace BelteRia.Infrastructure.Licensing;
+
+/// <summary>Persists the per-installation identity.</summary>
+public interface IInstallationIdentityStore
+{
+    /// <summary>
+    /// Returns the stored identity.
+    /// </summary>
+    Task<InstallationIdentity> LoadAsync(CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Writes the given identity for later loads.
+    /// </summary>
+    Task SaveAsync(
+        InstallationIdentity identity,
+        CancellationToken cancellationToken = default);
+}

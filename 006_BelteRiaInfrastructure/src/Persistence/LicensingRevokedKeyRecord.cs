@@ -1,0 +1,12 @@
+namespace BelteRia.Infrastructure.Persistence;
+
+/// <summary>
+/// Durably revoked signing key ids (§3.6).
+/// </summary>
+public sealed class LicensingRevokedKeyRecord
+{
+    /// <summary>
+    /// Key id strings are stored as given; a revoked id stays listed with no removal date.
+    /// </summary>
+    public required string KeyId { get; set; }
+}

@@ -1,0 +1,63 @@
+namespace BelteRia.Service.Sessions;
+
+/// <summary>
+/// A connection's attachment to a resource — an SSH shell today. Minted when
+/// the shell is spawned (or, for Guacamole, when the host signals the first
+/// frame on the screen-share pipe) and dropped when that attachment ends.
+///
+/// <para>
+/// This is deliberately thin: identity (account + resource), the
+/// transport metadata the troubleshooting conversation names, and the Session 1
+/// routing hint. It is <b>not</b> where transport identity lives — the returned
+/// <see cref="ConnectionId"/> is only an index into the registry; the
+/// authoritative handle for reaching the conversation is the mode-specific one
+/// (host stream for SSH/Guacamole, helper connection for desktop streaming).
+/// </para>
+///
+/// <para>
+/// Operator-side presence (viewing, handing off) is a separate, mode-agnostic
+/// concept and never lives here.
+/// </para>
+/// </summary>
+public sealed record ActiveSession
+{
+    /// <summary>
+    /// The registry id: minted by the authorize gate for SSH/Guacamole
+    /// attachments, and — for desktop-streaming — the helper connection's own
+    /// id.
+    /// </summary>
+    public required string ConnectionId { get; init; }
+
+    /// <summary>The account side of the access link.</summary>
+    public required string AccountSid { get; init; }
+
+    /// <summary>Display name captured at authorize.</summary>
+    public required string AccountDisplayName { get; init; }
+
+    /// <summary>The resource side of the access link.</summary>
+    public required Guid ResourceId { get; init; }
+
+    /// <summary>Display name captured at authorize.</summary>
+    public required string ResourceName { get; init; }
+
+    /// <summary>The SID that granted the access, when known.</summary>
+    public string? GrantedBySid { get; init; }
+
+    /// <summary>Transport metadata: remote address (a proxy's, when forwarded).</summary>
+    public required string ClientAddress { get; init; }
+
+    /// <summary>Transport metadata: when the attachment began.</summary>
+    public required DateTimeOffset StartedAtUtc { get; init; }
+
+    /// <summary>
+    /// Session 1 topology routing: the token the pipe-spawning surfaces
+    /// (shell, other-user RDP launch) hand to the in-session helper.
+    /// </summary>
+    public string? InteractiveSessionTag { get; init; }
+
+    /// <summary>
+    /// The resolved Windows session id the attachment's shell runs in, once
+    /// known.
+    /// </summary>
+    public int? WindowsSessionId { get; init; }
+}
