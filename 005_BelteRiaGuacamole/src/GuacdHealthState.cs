@@ -2,7 +2,7 @@ namespace BelteRia.Guacamole;
 
 /// <summary>
 /// Classification of the most recent guacd health-check result, for the diagnostics report.
-/// Ordered so <see cref="GuacdHealthMonitor.MaxState"/> expresses severity.
+/// Ordered by severity, as the service's GuacdMonitor reports it.
 /// </summary>
 public enum GuacdHealthState
 {

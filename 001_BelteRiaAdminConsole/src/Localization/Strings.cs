@@ -221,6 +221,7 @@ public static class Strings
         ["branding.imageHint"] =
             "PNG ou JPEG, até 4 MB. O produto recodifica a imagem antes de guardá-la, então o que o portal serve é sempre PNG. SVG não é aceito, porque pode carregar script.",
         ["branding.saved"] = "Cores gravadas. Recarregue o portal para ver.",
+        ["branding.textsSaved"] = "Textos gravados. Recarregue o portal para ver.",
         ["branding.uploaded"] = "Imagem enviada. Recarregue o portal para ver.",
         ["branding.cleared"] = "Imagem removida. O portal volta ao padrão para ela.",
         ["branding.reset"] = "Personalização removida. O portal está com a identidade do produto.",
@@ -554,6 +555,7 @@ public static class Strings
         ["branding.imageHint"] =
             "PNG or JPEG, up to 4 MB. The product re-encodes the image before storing it, so what the portal serves is always PNG. SVG is not accepted, because it can carry script.",
         ["branding.saved"] = "Colours saved. Reload the portal to see them.",
+        ["branding.textsSaved"] = "Texts saved. Reload the portal to see them.",
         ["branding.uploaded"] = "Image uploaded. Reload the portal to see it.",
         ["branding.cleared"] = "Image removed. The portal falls back to the default for it.",
         ["branding.reset"] = "Customisation removed. The portal is on the product identity.",

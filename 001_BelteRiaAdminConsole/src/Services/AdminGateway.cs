@@ -1,3 +1,4 @@
+using System.IO;
 using BelteRia.Contracts.Admin;
 
 namespace BelteRia.AdminConsole.Services;

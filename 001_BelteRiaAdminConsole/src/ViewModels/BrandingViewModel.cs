@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
+using System.IO;
 using BelteRia.AdminConsole.Localization;
 using BelteRia.AdminConsole.Mvvm;
 using BelteRia.AdminConsole.Services;
@@ -285,7 +286,7 @@ public sealed class BrandingViewModel : PageViewModel
         if (branding is not null)
         {
             Apply(branding);
-            Notify("branding.saved");
+            Notify("branding.textsSaved");
         }
     }
 

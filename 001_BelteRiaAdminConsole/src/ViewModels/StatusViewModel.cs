@@ -253,10 +253,10 @@ public sealed class StatusViewModel : PageViewModel
     public override void OnLanguageChanged()
     {
         base.OnLanguageChanged();
-        // Each property listed here formats through Strings or the current culture. ClusterRole,
-        // ClusterDetail and Elapsed are not raised and keep the old language until the next
-        // refresh.
+        // Each property listed here formats through Strings or the current culture.
         Raise(nameof(EngineHealthText));
+        Raise(nameof(ClusterRole));
+        Raise(nameof(ClusterDetail));
         Raise(nameof(ProtocolVersion));
         Raise(nameof(ParameterCount));
         Raise(nameof(CheckedAt));

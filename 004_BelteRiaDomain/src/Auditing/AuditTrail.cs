@@ -11,7 +11,7 @@ public enum AuditOutcome
     /// <summary>The attempt was refused — an authorization or policy decision that worked as intended.</summary>
     Refused = 1,
 
-    /// <summary>The attempt was valid but could not be carried out; <see cref="AuditEntry.Reason"/> says why.</summary>
+    /// <summary>The attempt was valid but could not be carried out; <see cref="AuditEntry.Detail"/> says why.</summary>
     Failed = 2
 }
 

@@ -17,7 +17,7 @@ public interface IHttpsCertificateStore
     /// Returns the stored certificate record; its password is ciphered at rest by the database's
     /// Data Protection key.
     /// </summary>
-    Task<StoredCertificate> LoadAsync(CancellationToken cancellationToken = default);
+    Task<StoredCertificate?> LoadAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Whatever is saved here is what the Control Node publishes to every Access Node.

@@ -22,7 +22,7 @@ public interface ISecondFactorStore
     /// <summary>
     /// Keyed by SID, so an account keeps its enrollment through rename and domain change.
     /// </summary>
-    Task<SecondFactorRegistration> FindAsync(string sid, CancellationToken cancellationToken = default);
+    Task<SecondFactorRegistration?> FindAsync(string sid, CancellationToken cancellationToken = default);
     Task SaveAsync(SecondFactorRegistration registration, CancellationToken cancellationToken = default);
 
     /// <summary>

@@ -9,4 +9,10 @@ public enum SecondFactorMode
     Disabled = 0,
     Optional = 1,
     Required = 2,
+
+    /// <summary>
+    /// The mode could not be read: a cluster node whose Control Node gave no answer. Never
+    /// stored; not the same as off.
+    /// </summary>
+    Unknown = 3,
 }

@@ -4,9 +4,9 @@ namespace BelteRia.Infrastructure.Licensing;
 public interface IInstallationIdentityStore
 {
     /// <summary>
-    /// Returns the stored identity.
+    /// Returns the stored identity, or null when none has been saved yet (a first run).
     /// </summary>
-    Task<InstallationIdentity> LoadAsync(CancellationToken cancellationToken = default);
+    Task<InstallationIdentity?> LoadAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Writes the given identity for later loads.

@@ -15,7 +15,7 @@ public sealed class SqliteSecondFactorSettingsStore(
     ILogger<SqliteSecondFactorSettingsStore> logger) : ISecondFactorSettingsStore
 {
     /// <summary>
-    /// Only the row with Id 1 is read. With no row the policy is BreakGlassAndPrivileged.
+    /// Only the row with Id 1 is read. With no row the policy is Disabled: nothing saved means off.
     /// </summary>
     public async Task<SecondFactorMode> LoadAsync(CancellationToken cancellationToken = default)
     {
@@ -26,7 +26,7 @@ public sealed class SqliteSecondFactorSettingsStore(
             .ConfigureAwait(false);
         if (record is null)
         {
-            return SecondFactorMode.BreakGlassAndPrivileged;
+            return SecondFactorMode.Disabled;
         }
 
         // The mode is stored by name through ToString in SaveAsync, so renaming an enum member
@@ -36,12 +36,12 @@ public sealed class SqliteSecondFactorSettingsStore(
             return mode;
         }
 
-        // An unreadable row gets the stricter policy, not the factory default: a value
+        // An unreadable row gets the strictest policy, Required, not the factory default: a value
         // this version does not understand must not widen the policy.
         logger.LogWarning(
             "Unknown second factor mode \"{Mode}\" in the database; treating it as {Fallback} " +
-            "until an administrator sets it again.", record.Mode, SecondFactorMode.AllInteractive);
-        return SecondFactorMode.AllInteractive;
+            "until an administrator sets it again.", record.Mode, SecondFactorMode.Required);
+        return SecondFactorMode.Required;
     }
 
     /// <summary>

@@ -12,10 +12,10 @@ namespace BelteRia.Licensing.Protocol;
 /// <param name="ReportedActiveSessions">The product's own accounting of active sessions.</param>
 /// <param name="IntegrityMeasurementHex">
 /// The running host service's image measurement (the OS-dependent mechanism of
-/// <c>std/dotnet-integrity.md</c>§Measurement; a lower-case hex string), or an empty string when the
-/// platform cannot attest the running image. It is sent only when the product sets the license's
-/// <c>integrity_check</c> — not because other platforms lack a way to measure themselves — and the
-/// server always derives <c>Evidence.MeasurementMatch</c> from whether it equals the license's
+/// <c>std/dotnet-integrity.md</c>§Measurement): exactly 64 lower-case hex characters, which
+/// activation and renewal requests both require (they throw <see cref="System.ArgumentException"/>
+/// otherwise, empty included). The server always derives <c>Evidence.MeasurementMatch</c> from
+/// whether it equals the license's
 /// <c>integrity_measurement</c>. See <c>contracts/licensing/integrity-measurement.md</c>.
 /// </param>
 /// <param name="Evidence">What the device could observe about itself — see <see cref="PlatformEvidence"/>.</param>

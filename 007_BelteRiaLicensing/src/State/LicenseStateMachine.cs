@@ -46,10 +46,10 @@ public static class LicenseStateMachine
 
         var deadlineState = DeadlineStateOf(lease, effectiveTime);
 
-        // An unrecognised override on an otherwise healthy lease flags attention with the raw
-        // reason while the session keeps running; terminal kinds already returned above.
-        var attention = deadlineState == LicenseState.Active && refusal?.Kind == LicenseOverrideKind.Unknown;
-        return new LicenseStatus(deadlineState, attention, raw, effectiveTime.Instant, effectiveTime.Continuity, allocated);
+        // Active and Degraded admit new sessions; an unrecognised override only carries its raw
+        // reason along; terminal kinds already returned above.
+        var admits = deadlineState is LicenseState.Active or LicenseState.Degraded;
+        return new LicenseStatus(deadlineState, admits, raw, effectiveTime.Instant, effectiveTime.Continuity, allocated);
     }
 
     private static LicenseState DeadlineStateOf(ManagerLease lease, EffectiveTime effectiveTime)

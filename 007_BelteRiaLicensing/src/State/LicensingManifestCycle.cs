@@ -44,7 +44,7 @@ public sealed class LicensingManifestCycle
         // example, a not_after of the 30th triggers a fetch from the 23rd onward, and force always
         // fetches.
         if (!force && current is not null && instant < current.NotAfter - RefreshLead)
-            return new ManifestCycleResult(Performed: false, Accepted: false, current.KeysetEpoch, current.NotAfter, null);
+            return new ManifestCycleResult(AttemptedNetworkCall: false, Accepted: false, current.KeysetEpoch, current.NotAfter, null);
 
         ManagerHttpResponse response;
         try
@@ -54,7 +54,7 @@ public sealed class LicensingManifestCycle
         }
         catch (Exception exception) when (exception is System.Net.Http.HttpRequestException or TaskCanceledException or System.IO.IOException)
         {
-            // Failures keep whatever manifest is already persisted and report Performed without
+            // Failures keep whatever manifest is already persisted and report AttemptedNetworkCall without
             // Accepted, so callers can tell an attempted but failed refresh from a skipped one.
             return Unchanged(current, "Transport failure fetching the key manifest: " + exception.Message);
         }
@@ -80,7 +80,7 @@ public sealed class LicensingManifestCycle
         };
         await store.SaveAsync(updated, cancellationToken).ConfigureAwait(false);
 
-        return new ManifestCycleResult(Performed: true, Accepted: true, accepted.KeysetEpoch, accepted.NotAfter, null);
+        return new ManifestCycleResult(AttemptedNetworkCall: true, Accepted: true, accepted.KeysetEpoch, accepted.NotAfter, null);
     }
 
     private ManagerKeyManifest? ReadPersisted(LicensingState state, DateTimeOffset now)
@@ -93,5 +93,5 @@ public sealed class LicensingManifestCycle
     }
 
     private static ManifestCycleResult Unchanged(ManagerKeyManifest? current, string diagnostic) =>
-        new(Performed: true, Accepted: false, current?.KeysetEpoch, current?.NotAfter, diagnostic);
+        new(AttemptedNetworkCall: true, Accepted: false, current?.KeysetEpoch, current?.NotAfter, diagnostic);
 }

@@ -355,9 +355,9 @@ public sealed class LicensingRenewalCycle
         // This reads the clock again instead of reusing effectiveTime, so the status reflects the
         // server time just recorded.
         LicenseStatus status = LicenseStateMachine.Evaluate(
-            newLease, clock.Read(), stickyRefusal: null, state.IsDeactivated);
+            newLease, clock.Read(), refusal: null, state.IsDeactivated);
 
-        return new RenewalCycleResult(AttemptSent: true, status, Diagnostic: null);
+        return new RenewalCycleResult(AttemptedNetworkCall: true, status, Diagnostic: null);
     }
 
     /// <summary>
@@ -396,7 +396,7 @@ public sealed class LicensingRenewalCycle
             currentLease, effectiveTime, state.StickyRefusal, state.IsDeactivated);
 
         return new RenewalCycleResult(
-            AttemptSent: true, status, Diagnostic: "Request needs correction (" + correction.Reason + ").");
+            AttemptedNetworkCall: true, status, Diagnostic: "Request needs correction (" + correction.Reason + ").");
     }
 
     private async Task<RenewalCycleResult> HandleDefinitiveRefusalAsync(
@@ -430,7 +430,7 @@ public sealed class LicensingRenewalCycle
             currentLease, effectiveTime, refusal.Refusal, state.IsDeactivated);
 
         return new RenewalCycleResult(
-            AttemptSent: true, status, Diagnostic: "Definitive refusal (" + refusal.Refusal.RawReason + ").");
+            AttemptedNetworkCall: true, status, Diagnostic: "Definitive refusal (" + refusal.Refusal.RawReason + ").");
     }
 
     private async Task<RenewalCycleResult> PersistTransientFailureAsync(
@@ -463,7 +463,7 @@ public sealed class LicensingRenewalCycle
         LicenseStatus status = LicenseStateMachine.Evaluate(
             currentLease, effectiveTime, state.StickyRefusal, state.IsDeactivated);
 
-        return new RenewalCycleResult(AttemptSent: true, status, Diagnostic: diagnostic);
+        return new RenewalCycleResult(AttemptedNetworkCall: true, status, Diagnostic: diagnostic);
     }
 
     // --- State reconstruction. --------------------------------------------------------------
@@ -565,10 +565,10 @@ public sealed class LicensingRenewalCycle
     private static RenewalCycleResult NotDue(
         LicensingState state, EffectiveTime effectiveTime, ManagerLease? lease, string? diagnostic)
     {
-        // Shared by every no-send path; AttemptSent false tells the caller nothing was persisted.
+        // Shared by every no-send path; AttemptedNetworkCall false tells the caller nothing was persisted.
         LicenseStatus status = LicenseStateMachine.Evaluate(
             lease, effectiveTime, state.StickyRefusal, state.IsDeactivated);
 
-        return new RenewalCycleResult(AttemptSent: false, status, diagnostic);
+        return new RenewalCycleResult(AttemptedNetworkCall: false, status, diagnostic);
     }
 }

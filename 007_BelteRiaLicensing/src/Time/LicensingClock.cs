@@ -33,7 +33,7 @@ public sealed class LicensingClock
     private System.DateTimeOffset highestEffectiveTime;
     /// <summary>
     /// Null until a server time is recorded in this process; the anchor is not persisted, so a
-    /// restart reports Untrusted or Broken until the next authenticated response.
+    /// restart reports Plausible or Broken until the next authenticated response.
     /// </summary>
     private System.DateTimeOffset? anchorServerTime;
     /// <summary>
@@ -111,11 +111,11 @@ public sealed class LicensingClock
             // The effective time only ever ratchets up, taking the largest of the previous mark,
             // the monotonic bound and the wall clock.
             this.highestEffectiveTime = candidate;
-            // An anchor outranks a wall jump: with a server anchor the result stays Trusted even
+            // An anchor outranks a wall jump: with a server anchor the result stays Anchored even
             // when the wall clock went back.
             var continuity = this.anchorServerTime is not null
-                ? TimeContinuity.Trusted
-                : wallJumpedBack ? TimeContinuity.Broken : TimeContinuity.Untrusted;
+                ? TimeContinuity.Anchored
+                : wallJumpedBack ? TimeContinuity.Broken : TimeContinuity.Plausible;
             return new EffectiveTime(candidate, continuity);
         }
     }

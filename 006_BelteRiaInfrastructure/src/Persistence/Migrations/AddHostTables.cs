@@ -1,25 +1,153 @@
 using System;
-using BelteRia.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
-using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using BelteRia.Infrastructure.Persistence;
 
 #nullable disable
 
 namespace BelteRia.Infrastructure.Persistence.Migrations
 {
+    /// <inheritdoc />
     [DbContext(typeof(BelteRiaDbContext))]
-    partial class BelteRiaDbContextModelSnapshot : ModelSnapshot
+    [Migration("20260901000000_AddHostTables")]
+    public class AddHostTables : Migration
     {
-        protected override void BuildModel(ModelBuilder modelBuilder)
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.CreateTable(
+                name: "InstallationIdentity",
+                columns: table => new
+                {
+                    Id = table.Column<int>(type: "INTEGER", nullable: false),
+                    InstallationId = table.Column<string>(type: "TEXT", maxLength: 100, nullable: false),
+                    PublicKeyBase64Url = table.Column<string>(type: "TEXT", maxLength: 100, nullable: false),
+                    ProtectedPrivateKey = table.Column<string>(type: "TEXT", nullable: false),
+                    CreatedAtUtc = table.Column<long>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_InstallationIdentity", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "LicensingRevokedKeys",
+                columns: table => new
+                {
+                    KeyId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_LicensingRevokedKeys", x => x.KeyId);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "LicensingState",
+                columns: table => new
+                {
+                    Id = table.Column<int>(type: "INTEGER", nullable: false),
+                    ManifestPayloadBase64Url = table.Column<string>(type: "TEXT", nullable: true),
+                    ManifestHighestAcceptedEpoch = table.Column<long>(type: "INTEGER", nullable: false),
+                    LeasePayloadBase64Url = table.Column<string>(type: "TEXT", nullable: true),
+                    LeaseSigningKeyId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                    HighestAuthenticatedServerTimeUtc = table.Column<long>(type: "INTEGER", nullable: false),
+                    HighestEffectiveTimeUtc = table.Column<long>(type: "INTEGER", nullable: false),
+                    RenewalConsecutiveTransientFailures = table.Column<int>(type: "INTEGER", nullable: false),
+                    RenewalNotBeforeUtc = table.Column<long>(type: "INTEGER", nullable: true),
+                    IsDeactivated = table.Column<bool>(type: "INTEGER", nullable: false),
+                    ReportedCounter = table.Column<long>(type: "INTEGER", nullable: false),
+                    StickyRefusalKind = table.Column<string>(type: "TEXT", maxLength: 40, nullable: true),
+                    StickyRefusalRawReason = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                    UpdatedAtUtc = table.Column<long>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_LicensingState", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "PrintAgents",
+                columns: table => new
+                {
+                    Id = table.Column<string>(type: "TEXT", maxLength: 100, nullable: false),
+                    TokenHash = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                    MachineName = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                    EnrolledAtUtc = table.Column<long>(type: "INTEGER", nullable: false),
+                    EnrolledBySid = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                    LastSeenAtUtc = table.Column<long>(type: "INTEGER", nullable: true),
+                    Revoked = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_PrintAgents", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "RemoteAccessAdjustments",
+                columns: table => new
+                {
+                    PrincipalSid = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                    PrincipalDisplayName = table.Column<string>(type: "TEXT", maxLength: 400, nullable: false),
+                    GroupName = table.Column<string>(type: "TEXT", maxLength: 400, nullable: false),
+                    AppliedAtUtc = table.Column<long>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_RemoteAccessAdjustments", x => x.PrincipalSid);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "TransferSettings",
+                columns: table => new
+                {
+                    Id = table.Column<int>(type: "INTEGER", nullable: false),
+                    Enabled = table.Column<bool>(type: "INTEGER", nullable: false),
+                    Location = table.Column<string>(type: "TEXT", maxLength: 40, nullable: false),
+                    AllowUpload = table.Column<bool>(type: "INTEGER", nullable: false),
+                    AllowDownload = table.Column<bool>(type: "INTEGER", nullable: false),
+                    UpdatedAtUtc = table.Column<DateTimeOffset>(type: "TEXT", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_TransferSettings", x => x.Id);
+                });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_PrintAgents_TokenHash",
+                table: "PrintAgents",
+                column: "TokenHash",
+                unique: true);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropTable(
+                name: "InstallationIdentity");
+
+            migrationBuilder.DropTable(
+                name: "LicensingRevokedKeys");
+
+            migrationBuilder.DropTable(
+                name: "LicensingState");
+
+            migrationBuilder.DropTable(
+                name: "PrintAgents");
+
+            migrationBuilder.DropTable(
+                name: "RemoteAccessAdjustments");
+
+            migrationBuilder.DropTable(
+                name: "TransferSettings");
+        }
+
+        /// <inheritdoc />
+        protected override void BuildTargetModel(ModelBuilder modelBuilder)
         {
 #pragma warning disable 612, 618
-modelBuilder.HasAnnotation("ProductVersion", "10.0.11");
+            modelBuilder.HasAnnotation("ProductVersion", "10.0.11");
 
-            // Audit entries use a long identity key that is generated on insert. The time they
-            // occurred is stored as an INTEGER and indexed, so range queries over time can use the
-            // index.
             modelBuilder.Entity("BelteRia.Domain.Auditing.AuditEntry", b =>
                 {
                     b.Property<long>("Id")
@@ -36,15 +164,10 @@ modelBuilder.HasAnnotation("ProductVersion", "10.0.11");
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
 
-                    // Detail and Target are the only optional columns of an audit entry. Actor,
-                    // operation and outcome are always required.
                     b.Property<string>("Detail")
                         .HasMaxLength(1000)
                         .HasColumnType("TEXT");
 
-                    // Some tables store times as INTEGER longs while others use DateTimeOffset
-                    // columns typed TEXT. A migration must keep each column's own storage form, or
-                    // existing rows will be read wrongly.
                     b.Property<long>("OccurredAtUtc")
                         .HasColumnType("INTEGER");
 
@@ -66,14 +189,11 @@ modelBuilder.HasAnnotation("ProductVersion", "10.0.11");
 
                     b.HasIndex("OccurredAtUtc");
 
-                    b.ToTable("AuditEntries");
+                    b.ToTable("AuditEntries", (string)null);
                 });
 
             modelBuilder.Entity("BelteRia.Domain.Authorization.RemoteAccessAdjustment", b =>
                 {
-                    // The principal SID is the whole key, so each principal has at most one
-                    // remote-access adjustment. Saving again for the same SID replaces the row
-                    // rather than adding one.
                     b.Property<string>("PrincipalSid")
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
@@ -93,12 +213,11 @@ modelBuilder.HasAnnotation("ProductVersion", "10.0.11");
 
                     b.HasKey("PrincipalSid");
 
-                    b.ToTable("RemoteAccessAdjustments");
+                    b.ToTable("RemoteAccessAdjustments", (string)null);
                 });
 
             modelBuilder.Entity("BelteRia.Domain.Authorization.ResourceGrant", b =>
                 {
-                    // Guid keys are stored as TEXT in SQLite.
                     b.Property<Guid>("ResourceId")
                         .HasColumnType("TEXT");
 
@@ -114,21 +233,15 @@ modelBuilder.HasAnnotation("ProductVersion", "10.0.11");
                         .HasMaxLength(400)
                         .HasColumnType("TEXT");
 
-                    // The composite key allows one grant per resource and principal pair, so a
-                    // duplicate grant is rejected by the key.
                     b.HasKey("ResourceId", "PrincipalSid");
 
-                    // A separate index on PrincipalSid serves lookups by principal, which the
-                    // composite key, led by ResourceId, does not cover.
                     b.HasIndex("PrincipalSid");
 
-                    b.ToTable("Grants");
+                    b.ToTable("Grants", (string)null);
                 });
 
             modelBuilder.Entity("BelteRia.Domain.Resources.PublishedResource", b =>
                 {
-                    // Resource ids are generated on add, unlike the Guid in Grants, which is part
-                    // of a composite key set by the caller.
                     b.Property<Guid>("Id")
                         .ValueGeneratedOnAdd()
                         .HasColumnType("TEXT");
@@ -153,22 +266,17 @@ modelBuilder.HasAnnotation("ProductVersion", "10.0.11");
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
 
-                    b.Property<bool>("StartMaximized")
-                        .HasColumnType("INTEGER");
-
                     b.Property<string>("WorkingDirectory")
                         .HasMaxLength(1000)
                         .HasColumnType("TEXT");
 
                     b.HasKey("Id");
 
-                    b.ToTable("Resources");
+                    b.ToTable("Resources", (string)null);
                 });
 
             modelBuilder.Entity("BelteRia.Infrastructure.Persistence.BrandingAssetRecord", b =>
                 {
-                    // Branding assets are keyed by their Kind, so only one asset of each kind can
-                    // be stored.
                     b.Property<string>("Kind")
                         .HasMaxLength(40)
                         .HasColumnType("TEXT");
@@ -184,8 +292,6 @@ modelBuilder.HasAnnotation("ProductVersion", "10.0.11");
                     b.Property<int>("Height")
                         .HasColumnType("INTEGER");
 
-                    // Sixty-four characters is exactly the hexadecimal form of a 32-byte SHA-256
-                    // digest.
                     b.Property<string>("Sha256")
                         .IsRequired()
                         .HasMaxLength(64)
@@ -199,27 +305,19 @@ modelBuilder.HasAnnotation("ProductVersion", "10.0.11");
 
                     b.HasKey("Kind");
 
-                    b.ToTable("BrandingAssets");
+                    b.ToTable("BrandingAssets", (string)null);
                 });
 
             modelBuilder.Entity("BelteRia.Infrastructure.Persistence.BrandingRecord", b =>
                 {
-                    // This Id has no value generation, unlike the generated keys above, so the
-                    // code must supply the key for this table. The same holds for
-                    // InstallationIdentity, LicensingState, SecondFactorSettings and
-                    // TransferSettings.
                     b.Property<int>("Id")
                         .HasColumnType("INTEGER");
 
-                    // The three colour columns are required and limited to seven characters.
                     b.Property<string>("AccentColor")
                         .IsRequired()
                         .HasMaxLength(7)
                         .HasColumnType("TEXT");
 
-                    // AvailableLanguages, DefaultLanguage and the text fields are optional, so a
-                    // branding row can exist with only its colours and the ShowDomainField flag
-                    // set.
                     b.Property<string>("AvailableLanguages")
                         .HasMaxLength(40)
                         .HasColumnType("TEXT");
@@ -270,7 +368,7 @@ modelBuilder.HasAnnotation("ProductVersion", "10.0.11");
 
                     b.HasKey("Id");
 
-                    b.ToTable("Branding");
+                    b.ToTable("Branding", (string)null);
                 });
 
             modelBuilder.Entity("BelteRia.Infrastructure.Persistence.InstallationIdentityRecord", b =>
@@ -281,22 +379,15 @@ modelBuilder.HasAnnotation("ProductVersion", "10.0.11");
                     b.Property<long>("CreatedAtUtc")
                         .HasColumnType("INTEGER");
 
-                    // The installation id is stored separately from the public key it derives
-                    // from. The signing key checks the pair at start-up and rewrites this column
-                    // when they differ.
                     b.Property<string>("InstallationId")
                         .IsRequired()
                         .HasMaxLength(100)
                         .HasColumnType("TEXT");
 
-                    // The protected private key has no length limit, so its size is set by the
-                    // secret protector's output.
                     b.Property<string>("ProtectedPrivateKey")
                         .IsRequired()
                         .HasColumnType("TEXT");
 
-                    // A 32-byte ed25519 key in base64url without padding takes 43 characters, well
-                    // inside the 100-character limit.
                     b.Property<string>("PublicKeyBase64Url")
                         .IsRequired()
                         .HasMaxLength(100)
@@ -304,20 +395,18 @@ modelBuilder.HasAnnotation("ProductVersion", "10.0.11");
 
                     b.HasKey("Id");
 
-                    b.ToTable("InstallationIdentity");
+                    b.ToTable("InstallationIdentity", (string)null);
                 });
 
             modelBuilder.Entity("BelteRia.Infrastructure.Persistence.LicensingRevokedKeyRecord", b =>
                 {
-                    // Revoked licensing keys are a set of ids. The key column blocks duplicates,
-                    // so revoking the same key twice is rejected by the key.
                     b.Property<string>("KeyId")
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
 
                     b.HasKey("KeyId");
 
-                    b.ToTable("LicensingRevokedKeys");
+                    b.ToTable("LicensingRevokedKeys", (string)null);
                 });
 
             modelBuilder.Entity("BelteRia.Infrastructure.Persistence.LicensingStateRecord", b =>
@@ -325,7 +414,6 @@ modelBuilder.HasAnnotation("ProductVersion", "10.0.11");
                     b.Property<int>("Id")
                         .HasColumnType("INTEGER");
 
-                    // The high-water times are stored as INTEGER longs.
                     b.Property<long>("HighestAuthenticatedServerTimeUtc")
                         .HasColumnType("INTEGER");
 
@@ -335,8 +423,6 @@ modelBuilder.HasAnnotation("ProductVersion", "10.0.11");
                     b.Property<bool>("IsDeactivated")
                         .HasColumnType("INTEGER");
 
-                    // The lease and manifest payloads have no length limit, while their key id and
-                    // refusal fields are capped.
                     b.Property<string>("LeasePayloadBase64Url")
                         .HasColumnType("TEXT");
 
@@ -353,8 +439,6 @@ modelBuilder.HasAnnotation("ProductVersion", "10.0.11");
                     b.Property<int>("RenewalConsecutiveTransientFailures")
                         .HasColumnType("INTEGER");
 
-                    // RenewalNotBeforeUtc is nullable, unlike the other times in this table, so a
-                    // row can carry no renewal back-off time at all.
                     b.Property<long?>("RenewalNotBeforeUtc")
                         .HasColumnType("INTEGER");
 
@@ -374,27 +458,7 @@ modelBuilder.HasAnnotation("ProductVersion", "10.0.11");
 
                     b.HasKey("Id");
 
-                    b.ToTable("LicensingState");
-                });
-
-            modelBuilder.Entity("BelteRia.Infrastructure.Persistence.PrintAgentBindingRecord", b =>
-                {
-                    b.Property<string>("AgentId")
-                        .HasMaxLength(100)
-                        .HasColumnType("TEXT");
-
-                    b.Property<string>("PrincipalSid")
-                        .HasMaxLength(200)
-                        .HasColumnType("TEXT");
-
-                    b.Property<long>("ConfirmedAtUtc")
-                        .HasColumnType("INTEGER");
-
-                    // A binding is unique per agent and principal pair, so confirming the same
-                    // pair again cannot add a second row.
-                    b.HasKey("AgentId", "PrincipalSid");
-
-                    b.ToTable("PrintAgentBindings");
+                    b.ToTable("LicensingState", (string)null);
                 });
 
             modelBuilder.Entity("BelteRia.Infrastructure.Persistence.PrintAgentRecord", b =>
@@ -411,7 +475,6 @@ modelBuilder.HasAnnotation("ProductVersion", "10.0.11");
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
 
-                    // LastSeenAtUtc is null until the agent is first seen.
                     b.Property<long?>("LastSeenAtUtc")
                         .HasColumnType("INTEGER");
 
@@ -430,18 +493,14 @@ modelBuilder.HasAnnotation("ProductVersion", "10.0.11");
 
                     b.HasKey("Id");
 
-                    // Tokens are stored only as hashes, and the unique index rejects a second
-                    // agent with the same token hash.
                     b.HasIndex("TokenHash")
                         .IsUnique();
 
-                    b.ToTable("PrintAgents");
+                    b.ToTable("PrintAgents", (string)null);
                 });
 
             modelBuilder.Entity("BelteRia.Infrastructure.Persistence.ProtectedSecret", b =>
                 {
-                    // Secrets are keyed by a name of up to 100 characters, one row per name. The
-                    // protected value has no length limit.
                     b.Property<string>("Key")
                         .HasMaxLength(100)
                         .HasColumnType("TEXT");
@@ -463,58 +522,7 @@ modelBuilder.HasAnnotation("ProductVersion", "10.0.11");
 
                     b.HasKey("Key");
 
-                    b.ToTable("Secrets");
-                });
-
-            modelBuilder.Entity("BelteRia.Infrastructure.Persistence.SecondFactorRecord", b =>
-                {
-                    // Each SID can enrol one second factor, because the SID is the whole key.
-                    b.Property<string>("Sid")
-                        .HasMaxLength(200)
-                        .HasColumnType("TEXT");
-
-                    b.Property<string>("AccountDisplayName")
-                        .IsRequired()
-                        .HasMaxLength(400)
-                        .HasColumnType("TEXT");
-
-                    b.Property<long>("EnrolledAtUtc")
-                        .HasColumnType("INTEGER");
-
-                    // LastAcceptedStep is stored with each enrolment.
-                    b.Property<long>("LastAcceptedStep")
-                        .HasColumnType("INTEGER");
-
-                    b.Property<long?>("LastUsedAtUtc")
-                        .HasColumnType("INTEGER");
-
-                    // The second-factor secret is stored only in its protected form.
-                    b.Property<string>("ProtectedSecret")
-                        .IsRequired()
-                        .HasColumnType("TEXT");
-
-                    b.HasKey("Sid");
-
-                    b.ToTable("SecondFactors");
-                });
-
-            modelBuilder.Entity("BelteRia.Infrastructure.Persistence.SecondFactorSettingsRecord", b =>
-                {
-                    b.Property<int>("Id")
-                        .HasColumnType("INTEGER");
-
-                    // The second-factor mode is required text of up to 40 characters.
-                    b.Property<string>("Mode")
-                        .IsRequired()
-                        .HasMaxLength(40)
-                        .HasColumnType("TEXT");
-
-                    b.Property<long>("UpdatedAtUtc")
-                        .HasColumnType("INTEGER");
-
-                    b.HasKey("Id");
-
-                    b.ToTable("SecondFactorSettings");
+                    b.ToTable("Secrets", (string)null);
                 });
 
             modelBuilder.Entity("BelteRia.Infrastructure.Persistence.TransferSettingsRecord", b =>
@@ -536,14 +544,12 @@ modelBuilder.HasAnnotation("ProductVersion", "10.0.11");
                         .HasMaxLength(40)
                         .HasColumnType("TEXT");
 
-                    // TransferSettings keeps its update time as a DateTimeOffset in TEXT, while
-                    // SecondFactorSettings above uses an INTEGER long.
                     b.Property<DateTimeOffset>("UpdatedAtUtc")
                         .HasColumnType("TEXT");
 
                     b.HasKey("Id");
 
-                    b.ToTable("TransferSettings");
+                    b.ToTable("TransferSettings", (string)null);
                 });
 #pragma warning restore 612, 618
         }

@@ -1,0 +1,52 @@
+using System.Runtime.Versioning;
+using System.Security.Cryptography;
+using BelteRia.Domain.Security;
+
+namespace BelteRia.Infrastructure.Security;
+
+/// <summary>
+/// The prior protector: Windows DPAPI in the machine scope, so the service account and any
+/// administrator on this machine can read a value, and no other machine can. Values are base64
+/// behind <see cref="Prefix"/>. Read-only once wrapped by the TPM migrating protector.
+/// </summary>
+[SupportedOSPlatform("windows")]
+public sealed class DpapiSecretProtector : ISecretProtector
+{
+    /// <summary>The tag in front of every value this protector writes.</summary>
+    public const string Prefix = "dpapi:";
+
+    public string Protect(ReadOnlySpan<byte> plaintext)
+    {
+        var data = plaintext.ToArray();
+        try
+        {
+            return Prefix + Convert.ToBase64String(ProtectedData.Protect(data, null, DataProtectionScope.LocalMachine));
+        }
+        catch (CryptographicException exception)
+        {
+            throw new SecretProtectionException("DPAPI could not protect the secret.", exception);
+        }
+        finally
+        {
+            Array.Clear(data);
+        }
+    }
+
+    public byte[] Unprotect(string protectedValue)
+    {
+        if (protectedValue is null || !protectedValue.StartsWith(Prefix, StringComparison.Ordinal))
+        {
+            throw new SecretProtectionException("The value is not in the DPAPI format.");
+        }
+
+        try
+        {
+            return ProtectedData.Unprotect(Convert.FromBase64String(protectedValue[Prefix.Length..]), null, DataProtectionScope.LocalMachine);
+        }
+        catch (Exception exception) when (exception is CryptographicException or FormatException)
+        {
+            // Typically a value protected on another machine.
+            throw new SecretProtectionException("DPAPI could not unprotect the secret on this machine.", exception);
+        }
+    }
+}
