@@ -1,5 +1,6 @@
 using System.IO.Pipes;
 using System.Linq;
+using System.Runtime.Versioning;
 using System.Security.Principal;
 using BelteRia.Contracts.Admin;
 using BelteRia.Windows.Security;
@@ -20,6 +21,7 @@ namespace BelteRia.Service.Admin;
 /// operation uses. An operator kept waiting by the console is a small
 /// problem; an unresponsive service affects everyone.
 /// </summary>
+[SupportedOSPlatform("windows")]
 public sealed class AdminPipeServer : BackgroundService
 {
     /// <summary>
@@ -92,6 +94,10 @@ public sealed class AdminPipeServer : BackgroundService
             NamedPipeServerStream? pipe = null;
             try
             {
+                // A slot is taken before the instance is created, so a fifth connection waits here
+                // rather than failing to create a fifth instance.
+                await this.slots.WaitAsync(stoppingToken).ConfigureAwait(false);
+
                 // The instance limit equals MaxConcurrentConnections, so the pipe name cannot hold
                 // more server instances than that. The two zeros leave the buffer sizes to the
                 // system. Each pass creates a fresh instance, secured for the group resolved
@@ -118,6 +124,7 @@ public sealed class AdminPipeServer : BackgroundService
             catch (Exception ex)
             {
                 pipe?.Dispose();
+                this.slots.Release();
                 this.logger.LogError(ex, "Failed to accept an administrative connection.");
 
                 // A transient failure to create the pipe must not turn into a
@@ -138,7 +145,6 @@ public sealed class AdminPipeServer : BackgroundService
 
             // At most MaxConcurrentConnections are served at once; serving
             // runs in the background so the next connection can be accepted.
-            await this.slots.WaitAsync(stoppingToken).ConfigureAwait(false);
             // Not awaited, so the loop can return to accepting. ServeAsync catches every exception
             // and releases its slot in finally, so a discarded task loses nothing.
             _ = this.ServeAsync(pipe, stoppingToken);

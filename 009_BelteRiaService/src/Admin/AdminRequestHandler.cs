@@ -55,6 +55,7 @@ public sealed class AdminRequestHandler(
     LicensingActivationCycle licensingActivation,
     LicensingEnvironment licensingEnvironment,
     RemoteAccessCoordinator remoteAccess,
+    IPrincipalLookup principals,
     TimeProvider time,
     EnrollmentCodeStore enrollmentCodes,
     IPrintAgentStore printAgents,
@@ -244,9 +245,8 @@ public sealed class AdminRequestHandler(
     private async Task<AdminResponse> SetTransferSettingsAsync(SetTransferSettingsRequest request, AdminCaller caller, CancellationToken cancellationToken)
     {
         // Enum.TryParse also accepts numeric text such as "5", even when that number has no named
-        // value, and a value like that would be stored. The asset-kind parser below adds
-        // Enum.IsDefined for this reason; this one does not.
-        if (!Enum.TryParse(request.Location, ignoreCase: true, out TransferLocation location))
+        // value; IsDefined keeps a value like that from being stored, as in the asset-kind parser below.
+        if (!Enum.TryParse(request.Location, ignoreCase: true, out TransferLocation location) || !Enum.IsDefined(location))
         {
             return new AdminErrorResponse
             {
@@ -287,9 +287,8 @@ public sealed class AdminRequestHandler(
     /// </summary>
     private async Task<AdminResponse> SetSecondFactorModeAsync(SetSecondFactorModeRequest request, AdminCaller caller, CancellationToken cancellationToken)
     {
-        // As with the transfer location, numeric text passes TryParse here without an IsDefined
-        // check.
-        if (!Enum.TryParse(request.Mode, ignoreCase: true, out SecondFactorMode mode))
+        // As with the transfer location, numeric text is refused; so is Unknown, which is never stored.
+        if (!Enum.TryParse(request.Mode, ignoreCase: true, out SecondFactorMode mode) || !Enum.IsDefined(mode) || mode == SecondFactorMode.Unknown)
         {
             return new AdminErrorResponse
             {
@@ -456,7 +455,7 @@ public sealed class AdminRequestHandler(
         var version = Licensing.ProductVersionResolver.Current;
 
         // Cluster counts are null except on the control node, the only one that holds the seat registry.
-        bool control = cluster.Role == ClusterRole.Control;
+        bool control = cluster.Role == ClusterRole.ControlNode;
 
         return new ServiceInfoResponse
         {
@@ -548,11 +547,10 @@ public sealed class AdminRequestHandler(
         byte[] content;
         try
         {
-            // A null payload throws ArgumentNullException, which is not caught here. Only
-            // malformed base64 becomes invalid-encoding.
+            // A missing payload is refused like malformed base64.
             content = Convert.FromBase64String(request.Pkcs12Base64);
         }
-        catch (FormatException)
+        catch (Exception reason) when (reason is FormatException or ArgumentNullException)
         {
             return new AdminErrorResponse { Code = "invalid-encoding", Message = "The certificate payload is not valid base64." };
         }
@@ -842,14 +840,10 @@ public sealed class AdminRequestHandler(
     private static bool TryParseAssetKind(string? text, out BrandingAssetKind kind) =>
         Enum.TryParse(text?.Trim(), ignoreCase: true, out kind) && Enum.IsDefined(kind);
 
-    /// <summary>
-    /// The message names only logo and background, but any defined BrandingAssetKind passes the
-    /// parse above, favicon included.
-    /// </summary>
     private static AdminErrorResponse UnknownAssetKind(string? received) => new()
     {
         Code = "invalid-asset-kind",
-        Message = $"'{received}' is not a branding image. Expected 'logo' or 'background'.",
+        Message = $"'{received}' is not a branding image. Expected 'logo', 'background' or 'favicon'.",
     };
 
     private async Task<AdminResponse> ListResourcesAsync(CancellationToken cancellationToken)
@@ -1008,7 +1002,7 @@ public sealed class AdminRequestHandler(
 
     private AdminResponse ResolvePrincipal(ResolvePrincipalRequest request)
     {
-        ResolvedPrincipal? principal = PrincipalResolver.Resolve(request.Name);
+        ResolvedPrincipal? principal = principals.Resolve(request.Name);
         if (principal is null)
         {
             return new AdminErrorResponse
@@ -1045,7 +1039,7 @@ public sealed class AdminRequestHandler(
             return new AdminErrorResponse { Code = "resource-not-found", Message = $"No published resource has the identifier {request.ResourceId}." };
         }
 
-        ResolvedPrincipal? principal = PrincipalResolver.Resolve(request.PrincipalName);
+        ResolvedPrincipal? principal = principals.Resolve(request.PrincipalName);
         if (principal is null)
         {
             return new AdminErrorResponse { Code = "principal-not-found", Message = $"'{request.PrincipalName}' does not resolve to a Windows user or group." };
@@ -1178,17 +1172,17 @@ public sealed class AdminRequestHandler(
         IEnumerable<SessionResponse> remote = (clusterSeats?.Sessions() ?? [])
             .Select(entry => new SessionResponse
             {
-                ConnectionId = entry.Seat.ConnectionId,
-                AccountSid = entry.Seat.AccountSid,
-                AccountDisplayName = entry.Seat.AccountDisplayName,
+                ConnectionId = entry.Session.ConnectionId,
+                AccountSid = entry.Session.AccountSid,
+                AccountDisplayName = entry.Session.AccountDisplayName,
 
                 // The registry records the resource's name, not its identifier.
                 ResourceId = Guid.Empty,
-                ResourceName = entry.Seat.ResourceName,
+                ResourceName = entry.Session.ResourceName,
                 GrantedBySid = null,
-                ClientAddress = entry.Seat.ClientAddress,
-                StartedAtUtc = entry.Seat.StartedAtUtc,
-                Node = entry.Node,
+                ClientAddress = entry.Session.ClientAddress,
+                StartedAtUtc = entry.Session.StartedAtUtc,
+                Node = entry.NodeName,
                 CanDisconnect = false,
             });
 
@@ -1277,14 +1271,14 @@ public sealed class AdminRequestHandler(
     /// the name stored at grant time. In that case the kind is left null, because the stored row
     /// has no kind.
     /// </summary>
-    private static GrantResponse Describe(ResourceGrant grant)
+    private GrantResponse Describe(ResourceGrant grant)
     {
         // Resolved again for the console where possible: an account may have been renamed since the grant was
         // written. The stored name remains the fallback for deleted accounts.
         ResolvedPrincipal? resolved = null;
         try
         {
-            resolved = PrincipalResolver.Describe(grant.PrincipalSid);
+            resolved = principals.Describe(grant.PrincipalSid);
         }
         catch (Win32Exception)
         {

@@ -1,9 +1,11 @@
+using System.Runtime.Versioning;
 using System.Security.Principal;
 
 using BelteRia.Windows.Security;
 
 namespace BelteRia.Service.Admin;
 
+[SupportedOSPlatform("windows")]
 public sealed class WindowsRemoteDesktopRights : IRemoteDesktopRights
 {
     /// <summary>

@@ -99,7 +99,7 @@ public static class AccountEndpoints
 
         // Checking the mode before Offer means that no pending secret is created while the second
         // factor is switched off.
-        if (mode == SecondFactorMode.Off)
+        if (mode == SecondFactorMode.Disabled)
         {
             return Results.Json(ProblemResponse.SecondFactorUnavailable, statusCode: StatusCodes.Status409Conflict);
         }
@@ -241,16 +241,16 @@ public static class AccountEndpoints
         // Domain comes from the session's own account, never from anything the request supplied.
         var result = changer.Change(account.DomainName, account.SamAccountName, request.CurrentPassword, request.NewPassword);
 
-        if (!result.Changed)
+        if (result.Outcome != PasswordChangeOutcome.Changed)
         {
-            // Result.Detail is logged as it stands, so the changer must not put either password
+            // Result.Message is logged as it stands, so the changer must not put either password
             // into it.
             logger.LogWarning(
                 "Password change refused for {Account} ({Sid}): {Outcome}. {Detail}",
                 account.DisplayName,
                 account.Sid,
                 result.Outcome,
-                result.Detail);
+                result.Message);
 
             return Results.Json(ProblemResponse.ForPasswordChange(result.Outcome), statusCode: StatusCodes.Status400BadRequest);
         }

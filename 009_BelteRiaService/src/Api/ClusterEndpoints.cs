@@ -301,7 +301,7 @@ public static class ClusterEndpoints
 
         // The caller is only described on the role that serves the channel; elsewhere the
         // refusal below needs no caller.
-        var caller = role == ClusterRole.Secondary
+        var caller = role == ClusterRole.ControlNode
             ? WindowsAccountDescription.Describe(context.User.Identity as WindowsIdentity)
             : null;
 

@@ -109,16 +109,16 @@ public static class PortalEndpoints
             .InspectAsync(account, payload.Code, cancellationToken)
             .ConfigureAwait(false);
 
-        // Only these three verdicts stop the sign-in. Every other verdict, including MustEnrol,
-        // falls through and gets a portal session.
+        // Only these four verdicts stop the sign-in. Allowed and MustEnrol fall through and get a
+        // portal session.
         if (factor is SecondFactorVerdict.Missing or SecondFactorVerdict.Incorrect or
-            SecondFactorVerdict.LockedOut)
+            SecondFactorVerdict.LockedOut or SecondFactorVerdict.CouldNotVerify)
         {
             log.LogWarning(
                 "Second factor {Verdict} for {Account} ({Sid}) from {Origin}.",
                 factor, account.DisplayName, account.Sid, origin);
 
-            // Incorrect has no arm of its own and lands on the default, SecondFactorInvalid.
+            // Incorrect and CouldNotVerify have no arm of their own and land on the default, SecondFactorInvalid.
             ProblemResponse problem = factor switch
             {
                 SecondFactorVerdict.Missing => ProblemResponse.SecondFactorRequired,

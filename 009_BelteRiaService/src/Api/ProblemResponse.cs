@@ -42,10 +42,10 @@ public sealed record ProblemResponse
     {
         Code = outcome switch
         {
-            PasswordChangeOutcome.WrongCurrent  => "password.current.invalid",
-            PasswordChangeOutcome.PolicyFailed  => "password.policy",
-            PasswordChangeOutcome.DeniedList    => "password.notallowed",
-            PasswordChangeOutcome.AccountLocked => "password.account",
+            PasswordChangeOutcome.WrongCurrentPassword => "password.current.invalid",
+            PasswordChangeOutcome.PolicyRejected => "password.policy",
+            PasswordChangeOutcome.NotAllowed => "password.notallowed",
+            PasswordChangeOutcome.AccountNotFound => "password.account",
             _                                    => "password.failed"
         }
     };

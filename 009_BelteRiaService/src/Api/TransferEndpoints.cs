@@ -1,6 +1,7 @@
 using BelteRia.Service.Sessions;
 
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http.Features;
 
 namespace BelteRia.Service.Api;
 
@@ -65,6 +66,11 @@ public static class TransferEndpoints
         // Authentication is checked first, so a caller without a valid token learns nothing about
         // the area's upload setting.
         if (!area.Settings.AllowUpload) return Results.StatusCode(StatusCodes.Status403Forbidden);
+
+        // The area holds the body to Transfer.MaxFileBytes itself; Kestrel's default of about
+        // 30 MB would otherwise cut every larger upload short with 413.
+        if (context.Features.Get<IHttpMaxRequestBodySizeFeature>() is { IsReadOnly: false } bodySize)
+            bodySize.MaxRequestBodySize = null;
 
         ILogger logger = loggerFactory.CreateLogger("BelteRia.Portal.Transfer");
 

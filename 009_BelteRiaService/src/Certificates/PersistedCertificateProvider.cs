@@ -166,7 +166,7 @@ public sealed class PersistedCertificateProvider
     {
         var selection = new HttpsCertificateSelection
         {
-            Source = HttpsCertificateSource.Generate,
+            Source = HttpsCertificateSource.SelfSigned,
             SubjectName = string.IsNullOrWhiteSpace(subjectName) ? null : subjectName.Trim(),
         };
 

@@ -319,8 +319,9 @@ public sealed class GuacdSupervisor(
             start.Environment["OPENSSL_MODULES"] = Path.Combine(parent, "usr", "lib", "ossl-modules");
         }
 
-        // HOME is pinned rather than inherited, under the service's data directory.
-        var home = Path.Combine(dataDirectory, "engine-home");
+        // HOME is pinned rather than inherited, under the service's data directory, and made
+        // absolute, since the engine runs in its own directory.
+        var home = Path.GetFullPath(Path.Combine(dataDirectory, "engine-home"));
 
         try
         {

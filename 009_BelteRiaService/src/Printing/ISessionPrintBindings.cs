@@ -9,5 +9,5 @@ public interface ISessionPrintBindings
     /// The proposed identifier applies only when the account has no binding yet; an established
     /// binding is returned instead.
     /// </summary>
-    Task<SessionPrintBinding> ResolveAsync(string proposedAgentId, string accountSid, string accountDisplayName, CancellationToken cancellationToken = default);
+    Task<SessionPrintBinding?> ResolveAsync(string? proposedAgentId, string accountSid, string accountDisplayName, CancellationToken cancellationToken = default);
 }

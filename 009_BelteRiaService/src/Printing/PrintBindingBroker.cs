@@ -123,7 +123,7 @@ public sealed class PrintBindingBroker
 	/// Whether <paramref name="bindingId"/> was the one awaited and the answer was recorded.
 	/// Late, duplicated, or unknown answers resolve to false and are dropped.
 	/// </returns>
-	public bool Answer(string bindingId, bool allowed)
+	public bool Answer(string? bindingId, bool allowed)
 	{
 		// Removing before setting makes a duplicate answer find nothing; a late answer after the
 		// finally above also returns false.

@@ -77,7 +77,7 @@ public sealed class PrintJobTracker : IDisposable
     /// <paramref name="printed"/> false is delivered exactly as a timeout would have been.
     /// </summary>
     public async Task<bool> CompleteAsync(
-        string jobId,
+        string? jobId,
         bool printed,
         string? reason,
         CancellationToken cancellationToken = default)

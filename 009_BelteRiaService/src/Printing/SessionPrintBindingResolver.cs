@@ -75,9 +75,9 @@ public sealed class SessionPrintBindingResolver : ISessionPrintBindings
                 .AskAsync(agent.Connection, accountDisplayName, cancellationToken)
                 .ConfigureAwait(false);
 
-            // Any outcome other than Approved stores nothing, so the account is asked again next
+            // Any outcome other than Allowed stores nothing, so the account is asked again next
             // time.
-            if (outcome != BindingOutcome.Approved)
+            if (outcome != BindingOutcome.Allowed)
             {
                 return null;
             }

@@ -151,7 +151,7 @@ public sealed class GuacamoleTunnel
     /// <summary>
     /// Closes the browser's socket with a close status the browser's tunnel understands.
     /// </summary>
-    private async Task CloseAsync(WebSocket socket, int guacamoleStatus, string connectionId)
+    internal async Task CloseAsync(WebSocket socket, int guacamoleStatus, string connectionId)
     {
         if (socket.State != WebSocketState.Open)
         {
@@ -279,7 +279,7 @@ public sealed class GuacamoleTunnel
                         {
                             // Opened only for a PDF document.
                             case "file" when instruction.MediaType == "application/pdf":
-                                archive.Open(instruction.StreamIndex, expectedLength: null);
+                                archive.Open(instruction.StreamIndex, name: null);
                                 break;
 
                             case "blob" when instruction.PayloadLength > 0:

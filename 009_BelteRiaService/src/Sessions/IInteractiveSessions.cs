@@ -39,7 +39,8 @@ public interface IUserShell
     UserShellResult SetAgentShell(string principalSid, string agentCommandLine);
 
     /// <summary>
-    /// Takes the shell value to put back, such as one captured earlier through Read.
+    /// Takes the shell value to put back, such as one captured earlier through Read; null puts
+    /// back the default shell.
     /// </summary>
-    UserShellResult Restore(string principalSid, string originalShell);
+    UserShellResult Restore(string principalSid, string? originalShell);
 }

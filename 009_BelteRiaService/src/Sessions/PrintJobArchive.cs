@@ -34,7 +34,7 @@ internal sealed class PrintJobArchive : IDisposable
     /// <summary>
     /// Reopening an index already in use replaces its entry without disposing the earlier one.
     /// </summary>
-    public void Open(string streamIndex, string name) => open[streamIndex] = new Collecting(name);
+    public void Open(string streamIndex, string? name) => open[streamIndex] = new Collecting(name);
 
     public void Append(string streamIndex, System.ReadOnlySpan<byte> base64)
     {

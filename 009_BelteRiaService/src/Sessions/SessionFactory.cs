@@ -106,11 +106,11 @@ public sealed class SessionFactory
                     resource.Name,
                     decision.Outcome);
 
-                // Only a temporary disable gets its own outcome; every other denial is reported as
+                // Only a disabled resource gets its own outcome; every other denial is reported as
                 // NotAuthorized.
                 return SessionStartResult.Refused(
-                    decision.Outcome == AuthorizationOutcome.TemporarilyDisabled
-                        ? SessionStartOutcome.TemporarilyDisabled
+                    decision.Outcome == AuthorizationOutcome.DeniedResourceDisabled
+                        ? SessionStartOutcome.ResourceDisabled
                         : SessionStartOutcome.NotAuthorized);
             }
 

@@ -19,6 +19,6 @@ public sealed class WindowsUserShell : IUserShell
         UserShell.Set(principalSid, agentCommandLine);
 
     /// <inheritdoc/>
-    public UserShellResult Restore(string principalSid, string originalShell) =>
+    public UserShellResult Restore(string principalSid, string? originalShell) =>
         UserShell.Restore(principalSid, originalShell);
 }

@@ -11,6 +11,11 @@ namespace BelteRia.Windows.Certificates;
 /// </summary>
 public sealed class HttpsCertificateResolver : IHttpsCertificateResolver
 {
+    private readonly StoreLocation storeLocation;
+
+    /// <param name="storeLocation">The store the Store source and the store listing read.</param>
+    public HttpsCertificateResolver(StoreLocation storeLocation = StoreLocation.LocalMachine) => this.storeLocation = storeLocation;
+
     /// <inheritdoc />
     public X509Certificate2 Resolve(HttpsCertificateSelection selection)
     {
@@ -58,7 +63,7 @@ public sealed class HttpsCertificateResolver : IHttpsCertificateResolver
     /// <inheritdoc />
     public IReadOnlyList<StoreCertificateCandidate> ListMachineStore()
     {
-        using X509Store store = new(StoreName.My, StoreLocation.LocalMachine);
+        using X509Store store = new(StoreName.My, storeLocation);
         store.Open(OpenFlags.ReadOnly);
 
         List<StoreCertificateCandidate> candidates = [];
@@ -114,10 +119,10 @@ public sealed class HttpsCertificateResolver : IHttpsCertificateResolver
     }
 
     /// <summary>
-    /// Looks up the thumbprint in LocalMachine\My only. Whitespace or a null thumbprint is rejected
+    /// Looks up the thumbprint in the resolver's My store only. Whitespace or a null thumbprint is rejected
     /// before the store is opened.
     /// </summary>
-    private static X509Certificate2 FromStore(HttpsCertificateSelection selection)
+    private X509Certificate2 FromStore(HttpsCertificateSelection selection)
     {
         if (string.IsNullOrWhiteSpace(selection.Thumbprint))
         {
@@ -129,7 +134,7 @@ public sealed class HttpsCertificateResolver : IHttpsCertificateResolver
         string thumbprint = new([.. selection.Thumbprint.Where(char.IsAsciiLetterOrDigit)]);
         thumbprint = thumbprint.ToUpperInvariant();
 
-        using X509Store store = new(StoreName.My, StoreLocation.LocalMachine);
+        using X509Store store = new(StoreName.My, storeLocation);
         store.Open(OpenFlags.ReadOnly);
 
         foreach (X509Certificate2 certificate in store.Certificates)

@@ -25,7 +25,13 @@ public sealed class GuacdHealthProbeTests
         var provoked = new ProvokedHandshakeFailures();
 
         var health = await new GuacdHealthProbe(provoked: provoked).CheckAsync(
-            new GuacdEndpoint { Host = "127.0.0.1", Port = port, HandshakeTimeout = TimeSpan.FromMilliseconds(500) });
+            new GuacdEndpoint
+            {
+                Host = "127.0.0.1",
+                Port = port,
+                // Short only where the wait is the point; a busy machine may be slow to answer.
+                HandshakeTimeout = holdOpen ? TimeSpan.FromMilliseconds(500) : TimeSpan.FromSeconds(10),
+            });
 
         Assert.Equal("select(rdp)", (await engine)?.ToString());
         Assert.Equal(expected, health.State);

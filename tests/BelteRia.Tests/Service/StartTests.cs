@@ -1,0 +1,73 @@
+using BelteRia.Service.Configuration;
+using BelteRia.Service.Engine;
+using BelteRia.Guacamole;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+
+namespace BelteRia.Tests.Service;
+
+[Collection("service")]
+public sealed class StartTests
+{
+    [Fact]
+    public async Task The_service_starts_the_engine_and_finds_it_healthy()
+    {
+        using var factory = new ServiceFactory();
+        _ = factory.Server;
+        var monitor = factory.Services.GetRequiredService<GuacdMonitor>();
+
+        await ServiceFactory.Eventually(() => monitor.Current?.IsHealthy == true);
+        await ServiceFactory.Eventually(() => factory.Logs.Lines.Any(l => l.Message.Contains("provoked by our own health probe")));
+
+        var engine = factory.Logs.Lines.Where(l => l.Category == typeof(GuacdSupervisor).FullName).ToList();
+        Assert.Contains(engine, l => l.Level == LogLevel.Information && l.Message.Contains("INFO:\tListening on host"));
+        Assert.DoesNotContain(engine, l => l.Level == LogLevel.Error);
+    }
+
+    [Theory]
+    [InlineData("guacd[7]: ERROR:\tUnable to bind", LogLevel.Error)]
+    [InlineData("guacd[7]: WARNING:\tslow", LogLevel.Warning)]
+    [InlineData("guacd[7]: INFO:\tListening", LogLevel.Information)]
+    [InlineData("guacd[7]: DEBUG:\tdetail", LogLevel.Debug)]
+    [InlineData("guacd[7]: error:\tlower case", LogLevel.Debug)]
+    [InlineData("guacd[7]: ERROR:\tHandshake failed, \"connect\" instruction was not received.", LogLevel.Debug)]
+    public void Engine_lines_are_logged_at_their_own_level(string line, LogLevel expected)
+    {
+        var logs = new LogCapture();
+        var provoked = new ProvokedHandshakeFailures();
+        provoked.Expect();
+        var supervisor = new GuacdSupervisor(
+            new OptionsMonitorStub(), new LoggerFactory([logs]).CreateLogger<GuacdSupervisor>(), TimeProvider.System, provoked);
+
+        supervisor.WriteEngineLine(line);
+
+        Assert.Equal(expected, Assert.Single(logs.Lines).Level);
+    }
+
+    [Theory]
+    [InlineData("BelteRia:Guacd:EngineLogLevel", "loud", "Guacd.EngineLogLevel")]
+    [InlineData("BelteRia:Https:Address", "portal.example", "Https.Address")]
+    [InlineData("BelteRia:Https:Port", "0", "Https.Port")]
+    public void A_setting_that_fails_validation_is_named(string key, string value, string named)
+    {
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection([new(key, value)]).Build();
+        var services = new ServiceCollection();
+        services.AddOptions<BelteRiaOptions>().Bind(configuration.GetSection(BelteRiaOptions.SectionName)).ValidateDataAnnotations();
+
+        var failure = Assert.Throws<OptionsValidationException>(
+            () => services.BuildServiceProvider().GetRequiredService<IOptions<BelteRiaOptions>>().Value);
+
+        Assert.Contains(named, failure.Message);
+    }
+
+    private sealed class OptionsMonitorStub : IOptionsMonitor<BelteRiaOptions>
+    {
+        public BelteRiaOptions CurrentValue { get; } = new();
+
+        public BelteRiaOptions Get(string? name) => CurrentValue;
+
+        public IDisposable? OnChange(Action<BelteRiaOptions, string?> listener) => null;
+    }
+}
