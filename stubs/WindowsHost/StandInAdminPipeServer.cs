@@ -30,16 +30,14 @@ internal sealed class StandInAdminPipeServer(AdminRequestHandler handler, ILogge
 
         try
         {
+            // .NET closes the socket, resetting a client not yet accepted, when the last instance of
+            // the name is disposed, as one that has just answered may be; this one stays to the end.
+            await using var standing = NewInstance();
             while (!stoppingToken.IsCancellationRequested)
             {
                 // CurrentUserOnly refuses a client of another user; the file mode keeps others
                 // from reaching the socket at all.
-                var pipe = new NamedPipeServerStream(
-                    AdminChannel.PipeName,
-                    PipeDirection.InOut,
-                    NamedPipeServerStream.MaxAllowedServerInstances,
-                    PipeTransmissionMode.Byte,
-                    PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+                var pipe = NewInstance();
                 File.SetUnixFileMode(SocketPath, UnixFileMode.UserRead | UnixFileMode.UserWrite);
                 try
                 {
@@ -111,6 +109,13 @@ internal sealed class StandInAdminPipeServer(AdminRequestHandler handler, ILogge
             // The client has already gone away.
         }
     }
+
+    private static NamedPipeServerStream NewInstance() => new(
+        AdminChannel.PipeName,
+        PipeDirection.InOut,
+        NamedPipeServerStream.MaxAllowedServerInstances,
+        PipeTransmissionMode.Byte,
+        PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
 
     [DllImport("libc", EntryPoint = "geteuid")]
     private static extern uint GetEffectiveUserId();

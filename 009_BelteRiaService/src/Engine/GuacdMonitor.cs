@@ -28,7 +28,10 @@ public sealed class GuacdMonitor(
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        while (!stoppingToken.IsCancellationRequested)
+        // The first check waits one interval, so that it does not race the supervisor's start of
+        // the engine; until then callers probe live.
+        using var timer = new PeriodicTimer(TimeSpan.FromSeconds(options.CurrentValue.Guacd.HealthCheckIntervalSeconds));
+        while (await timer.WaitForNextTickAsync(stoppingToken).ConfigureAwait(false))
         {
             var health = await probe.CheckAsync(Endpoint, "rdp", stoppingToken).ConfigureAwait(false);
             var previous = current;
@@ -43,16 +46,6 @@ public sealed class GuacdMonitor(
 
             logger.Log(level, "Engine check at {Endpoint}: {State} in {Elapsed} ms. {Detail}",
                 health.Endpoint, health.State, (int)health.Elapsed.TotalMilliseconds, health.Detail ?? string.Empty);
-
-            try
-            {
-                await Task.Delay(TimeSpan.FromSeconds(options.CurrentValue.Guacd.HealthCheckIntervalSeconds), stoppingToken)
-                    .ConfigureAwait(false);
-            }
-            catch (OperationCanceledException)
-            {
-                break;
-            }
         }
     }
 }

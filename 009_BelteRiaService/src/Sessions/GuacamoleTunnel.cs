@@ -153,7 +153,8 @@ public sealed class GuacamoleTunnel
     /// </summary>
     internal async Task CloseAsync(WebSocket socket, int guacamoleStatus, string connectionId)
     {
-        if (socket.State != WebSocketState.Open)
+        // A browser's close is answered too, or its close handshake never completes.
+        if (socket.State is not (WebSocketState.Open or WebSocketState.CloseReceived))
         {
             return;
         }

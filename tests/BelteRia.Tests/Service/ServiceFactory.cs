@@ -25,14 +25,19 @@ public sealed class ServiceFactory : WebApplicationFactory<Program>
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
-        builder.ConfigureAppConfiguration(configuration => configuration.AddInMemoryCollection(
-            new Dictionary<string, string?>
-            {
-                ["BelteRia:Data:Directory"] = DataDirectory,
-                ["BelteRia:Guacd:Port"] = EnginePort.ToString(),
-                ["BelteRia:Guacd:ExecutablePath"] = Path.Combine(AppContext.BaseDirectory, "guacd"),
-                ["BelteRia:Guacd:HealthCheckIntervalSeconds"] = "5",
-            }.Concat(Settings)));
+        var settings = new Dictionary<string, string?>
+        {
+            ["BelteRia:Data:Directory"] = DataDirectory,
+            ["BelteRia:Guacd:Port"] = EnginePort.ToString(),
+            ["BelteRia:Guacd:ExecutablePath"] = Path.Combine(AppContext.BaseDirectory, "guacd"),
+            ["BelteRia:Guacd:HealthCheckIntervalSeconds"] = "5",
+        };
+        foreach (var (key, value) in Settings)
+        {
+            settings[key] = value;
+        }
+
+        builder.ConfigureAppConfiguration(configuration => configuration.AddInMemoryCollection(settings));
         builder.ConfigureLogging(logging => logging.AddProvider(Logs).AddFilter<LogCapture>(null, LogLevel.Debug));
     }
 
