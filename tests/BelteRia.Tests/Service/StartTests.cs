@@ -50,6 +50,7 @@ public sealed class StartTests
     [InlineData("BelteRia:Guacd:EngineLogLevel", "loud", "Guacd.EngineLogLevel")]
     [InlineData("BelteRia:Https:Address", "portal.example", "Https.Address")]
     [InlineData("BelteRia:Https:Port", "0", "Https.Port")]
+    [InlineData("BelteRia:Cluster:Role", "AccessNode", "Cluster.Role")]
     public void A_setting_that_fails_validation_is_named(string key, string value, string named)
     {
         var configuration = new ConfigurationBuilder().AddInMemoryCollection([new(key, value)]).Build();
