@@ -20,7 +20,12 @@ public static class UserProfiles {
     /// The path of the account's NTUSER.DAT as its profile entry names it, or null when the
     /// account has no profile entry.
     /// </summary>
-    internal static string? HivePath(string sid) {
+    internal static string? HivePath(string sid) =>
+        ProfileFolder(sid) is { } folder ? Path.Combine(folder, "NTUSER.DAT") : null;
+
+    /// <summary>The account's profile folder, or null when the account has no profile entry.</summary>
+    /// <exception cref="ArgumentException">The string is not a SID.</exception>
+    public static string? ProfileFolder(string sid) {
         ArgumentException.ThrowIfNullOrWhiteSpace(sid);
 
         // Parsing first keeps anything but a SID out of the registry path.
@@ -29,7 +34,7 @@ public static class UserProfiles {
 
         // ProfileImagePath is REG_EXPAND_SZ; reading it expands %SystemDrive% and the like.
         return profile?.GetValue("ProfileImagePath") is string folder && !string.IsNullOrWhiteSpace(folder)
-            ? Path.Combine(folder, "NTUSER.DAT")
+            ? folder
             : null;
     }
 }
