@@ -2,7 +2,7 @@ namespace BelteRia.Guacamole;
 
 /// <summary>
 /// Classification of the most recent guacd health-check result, for the diagnostics report.
-/// Ordered by severity, as the service's GuacdMonitor reports it.
+/// Ordered by severity.
 /// </summary>
 public enum GuacdHealthState
 {

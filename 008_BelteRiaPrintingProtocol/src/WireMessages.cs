@@ -80,7 +80,7 @@ public sealed record AgentMessage
     /// Present only on <see cref="KindHello"/>, which is how an agent announces
     /// it; all later messages rely on the connection establishing one.
     /// Absence, or a value greater than this host recognises, declines the
-    /// agent — see <see cref="PrintAgentProtocol"/>.
+    /// agent — see the gateway's hello check.
     /// </summary>
     [JsonPropertyName("protocolVersion")]
     public int? ProtocolVersion { get; init; }
@@ -197,7 +197,7 @@ public sealed record GatewayMessage
     /// who hosts the agent. Sent only with <see cref="KindRefused"/>: the
     /// gateway declines an agent that sent no hello, or one speaking a wire
     /// version it does not recognise (see
-    /// <see cref="PrintAgentProtocol"/>).
+    /// the gateway's hello check).
     /// </summary>
     [JsonPropertyName("reason")]
     public string? Reason { get; init; }

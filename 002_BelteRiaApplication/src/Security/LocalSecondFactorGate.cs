@@ -20,7 +20,7 @@ public sealed class LocalSecondFactorGate : ISecondFactorGate
     public const int MaximumFailures = 5;
 
     /// <summary>How long failures count, from the first one, and so how long a lockout lasts at most.</summary>
-    public static TimeSpan LockoutWindow { get; } = TimeSpan.FromMinutes(15);
+    private static TimeSpan LockoutWindow { get; } = TimeSpan.FromMinutes(15);
 
     private readonly ISecondFactorStore store;
     private readonly ISecondFactorSettingsStore settings;

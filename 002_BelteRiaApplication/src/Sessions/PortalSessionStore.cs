@@ -154,7 +154,7 @@ public sealed class PortalSessionStore : IDisposable
             var entry = pair.Value;
             lock (entry)
             {
-                if (entry.Tickets.Contains(ticketId) && Live(pair.Key) is not null)
+                if (entry.Tickets.Remove(ticketId) && Live(pair.Key) is not null)
                 {
                     entry.InteractiveSessions.Add(new PortalInteractiveSession(tag, null));
                     return true;
@@ -222,12 +222,21 @@ public sealed class PortalSessionStore : IDisposable
             return null;
         }
 
-        entry.LastSeenAtUtc = now;
+        lock (entry)
+        {
+            entry.LastSeenAtUtc = now;
+        }
+
         return entry;
     }
 
-    private bool IsExpired(Entry entry, DateTimeOffset now) =>
-        now - entry.LastSeenAtUtc >= idleTimeout || now - entry.IssuedAtUtc >= maximumLifetime;
+    private bool IsExpired(Entry entry, DateTimeOffset now)
+    {
+        lock (entry)
+        {
+            return now - entry.LastSeenAtUtc >= idleTimeout || now - entry.IssuedAtUtc >= maximumLifetime;
+        }
+    }
 
     private bool Remove(string token)
     {

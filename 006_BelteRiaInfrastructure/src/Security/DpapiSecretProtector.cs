@@ -13,7 +13,7 @@ namespace BelteRia.Infrastructure.Security;
 public sealed class DpapiSecretProtector : ISecretProtector
 {
     /// <summary>The tag in front of every value this protector writes.</summary>
-    public const string Prefix = "dpapi:";
+    private const string Prefix = "dpapi:";
 
     public string Protect(ReadOnlySpan<byte> plaintext)
     {
@@ -34,14 +34,16 @@ public sealed class DpapiSecretProtector : ISecretProtector
 
     public byte[] Unprotect(string protectedValue)
     {
-        if (protectedValue is null || !protectedValue.StartsWith(Prefix, StringComparison.Ordinal))
+        if (string.IsNullOrEmpty(protectedValue))
         {
             throw new SecretProtectionException("The value is not in the DPAPI format.");
         }
 
+        // A value written before the prefix existed is the bare base64 of the DPAPI blob.
+        var encoded = protectedValue.StartsWith(Prefix, StringComparison.Ordinal) ? protectedValue[Prefix.Length..] : protectedValue;
         try
         {
-            return ProtectedData.Unprotect(Convert.FromBase64String(protectedValue[Prefix.Length..]), null, DataProtectionScope.LocalMachine);
+            return ProtectedData.Unprotect(Convert.FromBase64String(encoded), null, DataProtectionScope.LocalMachine);
         }
         catch (Exception exception) when (exception is CryptographicException or FormatException)
         {

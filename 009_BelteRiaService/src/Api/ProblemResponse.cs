@@ -43,10 +43,10 @@ public sealed record ProblemResponse
         Code = outcome switch
         {
             PasswordChangeOutcome.WrongCurrentPassword => "password.current.invalid",
-            PasswordChangeOutcome.PolicyRejected => "password.policy",
-            PasswordChangeOutcome.NotAllowed => "password.notallowed",
-            PasswordChangeOutcome.AccountNotFound => "password.account",
-            _                                    => "password.failed"
+            PasswordChangeOutcome.PolicyRejected       => "password.policy",
+            PasswordChangeOutcome.NotAllowed           => "password.notallowed",
+            PasswordChangeOutcome.AccountNotFound      => "password.account",
+            _                                          => "password.failed"
         }
     };
 }

@@ -11,6 +11,7 @@ namespace BelteRia.Service.Engine;
 public sealed class GuacdMonitor(
     IOptionsMonitor<BelteRiaOptions> options,
     GuacdHealthProbe probe,
+    TimeProvider time,
     ILogger<GuacdMonitor> logger)
     : BackgroundService
 {
@@ -30,7 +31,7 @@ public sealed class GuacdMonitor(
     {
         // The first check waits one interval, so that it does not race the supervisor's start of
         // the engine; until then callers probe live.
-        using var timer = new PeriodicTimer(TimeSpan.FromSeconds(options.CurrentValue.Guacd.HealthCheckIntervalSeconds));
+        using var timer = new PeriodicTimer(TimeSpan.FromSeconds(options.CurrentValue.Guacd.HealthCheckIntervalSeconds), time);
         while (await timer.WaitForNextTickAsync(stoppingToken).ConfigureAwait(false))
         {
             var health = await probe.CheckAsync(Endpoint, "rdp", stoppingToken).ConfigureAwait(false);

@@ -1,21 +1,19 @@
 using BelteRia.Application.Security;
 using BelteRia.Application.Sessions;
 using BelteRia.Domain.Sessions;
-using BelteRia.Service.Printing;
 using BelteRia.Service.Sessions;
 
 namespace BelteRia.Service.Hosting;
 
 /// <summary>
 /// Clears what has expired from the in-memory stores once a minute: tickets, portal sessions,
-/// pending enrolments, transfer tokens and print jobs nobody answered.
+/// pending enrolments and transfer tokens.
 /// </summary>
 public sealed class StoreSweeper(
     ISessionTicketStore tickets,
     PortalSessionStore portalSessions,
     PendingEnrolmentStore enrolments,
     SessionTransferTokenStore transferTokens,
-    PrintJobTracker printJobs,
     TimeProvider time,
     ILogger<StoreSweeper> logger)
     : BackgroundService
@@ -28,7 +26,6 @@ public sealed class StoreSweeper(
         while (await timer.WaitForNextTickAsync(stoppingToken).ConfigureAwait(false))
         {
             var swept = tickets.Sweep() + portalSessions.Sweep() + enrolments.Sweep() + transferTokens.Sweep();
-            printJobs.SweepExpired();
             if (swept > 0)
             {
                 logger.LogDebug("Swept {Count} expired tickets, portal sessions, enrolments and transfer tokens.", swept);

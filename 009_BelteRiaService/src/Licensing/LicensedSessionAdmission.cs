@@ -1,5 +1,6 @@
 using BelteRia.Domain.Identity;
 using BelteRia.Licensing.State;
+using BelteRia.Service.Cluster;
 using BelteRia.Service.Sessions;
 
 namespace BelteRia.Service.Licensing;
@@ -7,15 +8,21 @@ namespace BelteRia.Service.Licensing;
 /// <summary>
 /// Session admission on a standalone or control node: the licence's concurrent users, counted over the
 /// accounts that have sessions now; and when the licence admits nothing, the service door, which lets in
-/// only this machine's local administrators.
+/// only this machine's local administrators. On a control node the seats its access nodes report count
+/// too.
 /// </summary>
 public sealed class LicensedSessionAdmission : ISessionAdmission
 {
     private readonly ILicenseStatusSource licence;
     private readonly ActiveSessionRegistry sessions;
     private readonly ILocalAdministrators administrators;
+    private readonly ClusterSeatRegistry? clusterSeats;
 
-    public LicensedSessionAdmission(ILicenseStatusSource licence, ActiveSessionRegistry sessions, ILocalAdministrators administrators)
+    public LicensedSessionAdmission(
+        ILicenseStatusSource licence,
+        ActiveSessionRegistry sessions,
+        ILocalAdministrators administrators,
+        ClusterSeatRegistry? clusterSeats = null)
     {
         ArgumentNullException.ThrowIfNull(licence);
         ArgumentNullException.ThrowIfNull(sessions);
@@ -24,6 +31,7 @@ public sealed class LicensedSessionAdmission : ISessionAdmission
         this.licence = licence;
         this.sessions = sessions;
         this.administrators = administrators;
+        this.clusterSeats = clusterSeats;
     }
 
     public async Task<SessionAdmissionResult> EvaluateAsync(WindowsAccount account, CancellationToken cancellationToken)
@@ -48,6 +56,11 @@ public sealed class LicensedSessionAdmission : ISessionAdmission
 
         // A seat is an account with a session, however many sessions it has.
         var seated = this.sessions.List().Select(session => session.AccountSid).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        if (this.clusterSeats is not null)
+        {
+            seated.UnionWith(this.clusterSeats.Seated());
+        }
+
         var allocated = status.AllocatedConcurrentUsers ?? 0;
 
         return ConcurrentUserAdmission.CanAdmit(seated, allocated, account.Sid)

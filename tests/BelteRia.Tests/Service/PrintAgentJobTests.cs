@@ -16,7 +16,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace BelteRia.Tests.Service;
 
-/// <summary>The print agent's jobs (issue 10), talking the protocol as the Print Client does.</summary>
+/// <summary>The print agent's jobs, talking the protocol as the Print Client does.</summary>
 [Collection("service")]
 public sealed class PrintAgentJobTests(ServiceFactory factory) : IClassFixture<ServiceFactory>
 {

@@ -26,6 +26,18 @@ public sealed class StartTests
         Assert.DoesNotContain(engine, l => l.Level == LogLevel.Error);
     }
 
+    [Fact]
+    public void A_setting_that_fails_validation_stops_the_start_naming_it()
+    {
+        using var factory = new ServiceFactory();
+        factory.Settings["BelteRia:Guacd:EngineLogLevel"] = "loud";
+
+        _ = factory.Server;
+
+        Assert.Contains(factory.Logs.Lines, l => l.Level == LogLevel.Critical && l.Message.Contains("Guacd.EngineLogLevel"));
+        Assert.DoesNotContain(factory.Logs.Lines, l => l.Message.StartsWith("Application started"));
+    }
+
     [Theory]
     [InlineData("guacd[7]: ERROR:\tUnable to bind", LogLevel.Error)]
     [InlineData("guacd[7]: WARNING:\tslow", LogLevel.Warning)]
