@@ -38,8 +38,14 @@ public sealed class LicensingCycleTests
         Assert.Equal(0, rig.Store.Saves);
     }
 
+    public static TheoryData<ManagerHttpResponse?, Exception?, string> ManifestFailuresBeforeActivation => new()
+    {
+        { new ManagerHttpResponse(200, null, Envelope(LicensingEnvironment.Production.RootKeyId)), null, "signature does not verify against the embedded root public key" },
+        { null, new HttpRequestException("Name or service not known"), "Transport failure fetching the key manifest: Name or service not known" },
+    };
+
     [Theory]
-    [MemberData(nameof(UnusableManifestAnswers))]
+    [MemberData(nameof(ManifestFailuresBeforeActivation))]
     public async Task ActivationWithoutAManifestStopsBeforeItsPost(ManagerHttpResponse? answer, Exception? failure, string diagnostic)
     {
         var rig = new LicensingRig(new ScriptedTransport(answer, failure));

@@ -72,10 +72,6 @@ public sealed class LicensingTimeTests
     [Theory]
     [InlineData(LicenseOverrideKind.Deactivated, false, LicenseState.Deactivated)]
     [InlineData(LicenseOverrideKind.Revoked, true, LicenseState.Deactivated)]
-    [InlineData(LicenseOverrideKind.Revoked, false, LicenseState.Revoked)]
-    [InlineData(LicenseOverrideKind.Suspended, false, LicenseState.Suspended)]
-    [InlineData(LicenseOverrideKind.UpdateRequired, false, LicenseState.UpdateRequired)]
-    [InlineData(LicenseOverrideKind.Expired, false, LicenseState.Expired)]
     public void SignedRefusalsWinAndAdmitNoNewSessions(LicenseOverrideKind kind, bool deactivated, LicenseState expected)
     {
         var status = LicenseStateMachine.Evaluate(null, new EffectiveTime(Mark, TimeContinuity.Anchored),

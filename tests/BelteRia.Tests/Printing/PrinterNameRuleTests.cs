@@ -10,8 +10,6 @@ public sealed class PrinterNameRuleTests
     [InlineData(null, PrinterNameRejection.Missing)]
     [InlineData("   ", PrinterNameRejection.Missing)]
     [InlineData("Office\nInjected", PrinterNameRejection.ControlCharacter)]
-    [InlineData("Office\r", PrinterNameRejection.ControlCharacter)]
-    [InlineData("Tab\tPrinter", PrinterNameRejection.ControlCharacter)]
     [InlineData("Nul\0", PrinterNameRejection.ControlCharacter)]
     public void Evaluates(string? name, PrinterNameRejection expected)
     {

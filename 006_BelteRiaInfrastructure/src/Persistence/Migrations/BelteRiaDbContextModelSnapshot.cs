@@ -17,6 +17,9 @@ namespace BelteRia.Infrastructure.Persistence.Migrations
 #pragma warning disable 612, 618
 modelBuilder.HasAnnotation("ProductVersion", "10.0.11");
 
+            // This snapshot is compared with the current model to generate the next migration, so
+            // it must always reflect the state after the latest one.
+
             // Audit entries use a long identity key that is generated on insert. The time they
             // occurred is stored as an INTEGER and indexed, so range queries over time can use the
             // index.
@@ -64,11 +67,14 @@ modelBuilder.HasAnnotation("ProductVersion", "10.0.11");
 
                     b.HasKey("Id");
 
+                    // OccurredAtUtc is indexed to support time-ordered reads of the audit log.
                     b.HasIndex("OccurredAtUtc");
 
                     b.ToTable("AuditEntries");
                 });
 
+            // The shape here matches the target model of the latest migration; any edit must be
+            // made in both through a new migration, not by hand.
             modelBuilder.Entity("BelteRia.Domain.Authorization.RemoteAccessAdjustment", b =>
                 {
                     // The principal SID is the whole key, so each principal has at most one
@@ -116,6 +122,8 @@ modelBuilder.HasAnnotation("ProductVersion", "10.0.11");
 
                     // The composite key allows one grant per resource and principal pair, so a
                     // duplicate grant is rejected by the key.
+                    // ResourceId is the leading key column, so lookups by resource use the key,
+                    // and the separate PrincipalSid index covers lookups by account.
                     b.HasKey("ResourceId", "PrincipalSid");
 
                     // A separate index on PrincipalSid serves lookups by principal, which the
@@ -377,23 +385,34 @@ modelBuilder.HasAnnotation("ProductVersion", "10.0.11");
                     b.ToTable("LicensingState");
                 });
 
+            // This entity was added by the binding migration; removing that migration must also
+            // remove this block so the two stay in step.
             modelBuilder.Entity("BelteRia.Infrastructure.Persistence.PrintAgentBindingRecord", b =>
                 {
+                    // AgentId shares the 100 character limit of the PrintAgents Id column.
                     b.Property<string>("AgentId")
                         .HasMaxLength(100)
                         .HasColumnType("TEXT");
 
+                    // PrincipalSid shares the 200 character limit used for account identifiers in
+                    // other tables.
                     b.Property<string>("PrincipalSid")
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
 
+                    // The confirmation time is kept as a 64-bit integer, matching the other long
+                    // timestamp columns.
                     b.Property<long>("ConfirmedAtUtc")
                         .HasColumnType("INTEGER");
 
                     // A binding is unique per agent and principal pair, so confirming the same
                     // pair again cannot add a second row.
+                    // The composite key allows many accounts per agent and many agents per account
+                    // but never a duplicate pair.
                     b.HasKey("AgentId", "PrincipalSid");
 
+                    // No relationship to PrintAgents is configured, so deleting an agent leaves
+                    // its bindings behind.
                     b.ToTable("PrintAgentBindings");
                 });
 
@@ -432,6 +451,7 @@ modelBuilder.HasAnnotation("ProductVersion", "10.0.11");
 
                     // Tokens are stored only as hashes, and the unique index rejects a second
                     // agent with the same token hash.
+                    // Unique index: two agents can never share a token hash.
                     b.HasIndex("TokenHash")
                         .IsUnique();
 
