@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using BelteRia.Service.Configuration;
 using BelteRia.Service.Engine;
 using BelteRia.Guacamole;
@@ -27,15 +28,25 @@ public sealed class StartTests
     }
 
     [Fact]
-    public void A_setting_that_fails_validation_stops_the_start_naming_it()
+    public async Task A_setting_that_fails_validation_stops_the_start_naming_it()
     {
-        using var factory = new ServiceFactory();
-        factory.Settings["BelteRia:Guacd:EngineLogLevel"] = "loud";
+        // The built service as the README starts it, on Kestrel, not on the test server.
+        var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "BelteRia.Service"))
+        {
+            WorkingDirectory = AppContext.BaseDirectory,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        start.ArgumentList.Add("--BelteRia:Guacd:EngineLogLevel=loud");
+        using var service = Process.Start(start)!;
+        var output = service.StandardOutput.ReadToEndAsync();
+        var errors = service.StandardError.ReadToEndAsync();
 
-        _ = factory.Server;
+        await service.WaitForExitAsync(new CancellationTokenSource(TimeSpan.FromSeconds(60)).Token);
 
-        Assert.Contains(factory.Logs.Lines, l => l.Level == LogLevel.Critical && l.Message.Contains("Guacd.EngineLogLevel"));
-        Assert.DoesNotContain(factory.Logs.Lines, l => l.Message.StartsWith("Application started"));
+        Assert.Equal(1, service.ExitCode);
+        Assert.Matches(@"crit: .*\s+The settings in BelteRia are not valid: .*'Guacd\.EngineLogLevel'", await output);
+        Assert.Equal(string.Empty, await errors);
     }
 
     [Theory]
