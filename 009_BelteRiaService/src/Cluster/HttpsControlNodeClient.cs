@@ -98,6 +98,19 @@ public sealed class HttpsControlNodeClient(IHttpClientFactory clients, ILogger<H
     public Task<ClusterSeatResponse?> RequestSeatAsync(ClusterSeatRequest request, CancellationToken cancellationToken = default) =>
         PostAsync<ClusterSeatRequest, ClusterSeatResponse>("/api/cluster/seats", request, cancellationToken);
 
+    public Task<ClusterPrintBindingResponse?> ResolvePrintBindingAsync(ClusterPrintBindingRequest request, CancellationToken cancellationToken = default) =>
+        PostAsync<ClusterPrintBindingRequest, ClusterPrintBindingResponse>("/api/cluster/print-binding", request, cancellationToken);
+
+    public async Task<bool> SendPrintJobAsync(ClusterPrintJob job, CancellationToken cancellationToken = default)
+    {
+        // A 409 (the agent is not connected there) or a failed send is no answer either.
+        using var response = await SendAsync("/api/cluster/print-job", job, cancellationToken).ConfigureAwait(false);
+        return response is not null;
+    }
+
+    public Task<ClusterPrintResults?> TakePrintResultsAsync(CancellationToken cancellationToken = default) =>
+        PostAsync<object?, ClusterPrintResults>("/api/cluster/print-results", null, cancellationToken);
+
     private async Task<TAnswer?> PostAsync<TBody, TAnswer>(string path, TBody body, CancellationToken cancellationToken)
         where TAnswer : class
     {

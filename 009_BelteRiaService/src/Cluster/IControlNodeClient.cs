@@ -25,4 +25,13 @@ public interface IControlNodeClient
 
     /// <summary>Reports this node's sessions and asks for a seat for the request's candidate.</summary>
     Task<ClusterSeatResponse?> RequestSeatAsync(ClusterSeatRequest request, CancellationToken cancellationToken = default);
+
+    /// <summary>The print agent the control node binds a session to; an empty answer binds nothing.</summary>
+    Task<ClusterPrintBindingResponse?> ResolvePrintBindingAsync(ClusterPrintBindingRequest request, CancellationToken cancellationToken = default);
+
+    /// <summary>Hands a print job to the control node's agent; true only when the agent received it.</summary>
+    Task<bool> SendPrintJobAsync(ClusterPrintJob job, CancellationToken cancellationToken = default);
+
+    /// <summary>The agents' answers to this node's jobs, waiting up to <see cref="ClusterProtocol.ResultsPollTimeout"/>.</summary>
+    Task<ClusterPrintResults?> TakePrintResultsAsync(CancellationToken cancellationToken = default);
 }

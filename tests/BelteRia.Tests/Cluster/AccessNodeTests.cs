@@ -123,5 +123,11 @@ public sealed class AccessNodeTests
             Asked = request;
             return Task.FromResult(seat);
         }
+
+        public Task<ClusterPrintBindingResponse?> ResolvePrintBindingAsync(ClusterPrintBindingRequest request, CancellationToken cancellationToken = default) => Task.FromResult<ClusterPrintBindingResponse?>(null);
+
+        public Task<bool> SendPrintJobAsync(ClusterPrintJob job, CancellationToken cancellationToken = default) => Task.FromResult(false);
+
+        public Task<ClusterPrintResults?> TakePrintResultsAsync(CancellationToken cancellationToken = default) => Task.FromResult<ClusterPrintResults?>(null);
     }
 }
