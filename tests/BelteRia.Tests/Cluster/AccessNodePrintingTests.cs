@@ -108,7 +108,7 @@ public sealed class AccessNodePrintingTests(AccessNodePrintingTests.Host host) :
         return frame;
     }
 
-    /// <summary>An access node whose control node is <see cref="ControlNode"/>.</summary>
+    /// <summary>An access node whose control node is <see cref="ControlNodeAnswers"/>.</summary>
     public sealed class Host : IDisposable
     {
         private readonly ServiceFactory factory = new();
@@ -171,8 +171,11 @@ public sealed class AccessNodePrintingTests(AccessNodePrintingTests.Host host) :
                 case "/api/cluster/print-results":
                     // A long poll, held until a result comes in.
                     return Json(new ClusterPrintResults([await results.Reader.ReadAsync(cancellationToken)]));
-                default:
+                case "/api/cluster/seats":
+                    // The heartbeat's report, and the session's seat.
                     return Json(new ClusterSeatResponse(ClusterSeatResponse.Admitted, null, 1, 5));
+                default:
+                    return new HttpResponseMessage(HttpStatusCode.NotFound);
             }
         }
 
