@@ -110,13 +110,8 @@ public sealed class FileShellSessionMarkerStore : IShellSessionMarkerStore
     /// <summary>Directory ACL, protected (no inheritance from the data directory): LocalSystem + Administrators full control, interactive users read-only — an unprivileged kiosk user can never forge a marker (and so a grant) by writing a file.</summary>
     private void EnsureDirectory()
     {
-        // Only a directory this method creates gets the ACL below. An existing directory keeps
-        // whatever ACL it already has.
-        if (Directory.Exists(this.directory))
-        {
-            return;
-        }
-
+        // An existing directory gets the ACL below as well, so one that was pre-created, or left
+        // by a crash between its creation and the ACL, is hardened before a marker lands in it.
         var info = Directory.CreateDirectory(this.directory);
         var security = new DirectorySecurity();
         // Protection without preserved inheritance drops every inherited entry, so the three rules
