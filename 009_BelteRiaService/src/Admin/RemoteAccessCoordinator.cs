@@ -172,7 +172,18 @@ public sealed class RemoteAccessCoordinator
             // during the same pass.
             foreach ((string sid, ResourceGrant grant) in granted)
             {
-                await this.EnsureAsync(sid, grant.PrincipalDisplayName, cancellationToken).ConfigureAwait(false);
+                // One account that Windows refuses is logged and passed over, so the rest are still
+                // ensured and the orphaned memberships below still released.
+                try
+                {
+                    await this.EnsureAsync(sid, grant.PrincipalDisplayName, cancellationToken).ConfigureAwait(false);
+                }
+                catch (Win32Exception ex)
+                {
+                    this.logger.LogError(ex,
+                        "Could not ensure remote logon for {Principal} ({Sid}) while reconciling. Its sessions may be refused although the console shows it as authorized.",
+                        grant.PrincipalDisplayName, sid);
+                }
             }
 
             IReadOnlyList<RemoteAccessAdjustment> journalled = await this.adjustments.ListAsync(cancellationToken).ConfigureAwait(false);

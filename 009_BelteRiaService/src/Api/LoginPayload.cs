@@ -176,7 +176,8 @@ public sealed class LoginPayload : IDisposable
                 }
 
                 // A password that is not a string fails the whole request, while a non-string user
-                // name, domain or code only becomes null.
+                // name, domain or code only becomes null, and Skip passes over it if it is an object
+                // or array.
                 if (isPassword)
                 {
                     if (reader.TokenType != JsonTokenType.String)
@@ -205,14 +206,17 @@ public sealed class LoginPayload : IDisposable
                 else if (isUserName)
                 {
                     userName = reader.TokenType == JsonTokenType.String ? reader.GetString() : null;
+                    reader.Skip();
                 }
                 else if (isDomain)
                 {
                     domain = reader.TokenType == JsonTokenType.String ? reader.GetString() : null;
+                    reader.Skip();
                 }
                 else if (isCode)
                 {
                     code = reader.TokenType == JsonTokenType.String ? reader.GetString() : null;
+                    reader.Skip();
                 }
                 else
                 {

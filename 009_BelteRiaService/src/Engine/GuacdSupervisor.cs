@@ -121,7 +121,7 @@ public sealed class GuacdSupervisor(
         {
             // Stamped before each start so the uptime covers only this run.
             var startedAt = time.GetTimestamp();
-            var exitCode = await RunOnceAsync(executable, job, stoppingToken).ConfigureAwait(false);
+            var exitCode = await RunOnceAsync(executable, config.Host, job, stoppingToken).ConfigureAwait(false);
 
             // A shutdown that ended the engine is not a crash, so nothing is logged and no restart
             // happens.
@@ -160,10 +160,10 @@ public sealed class GuacdSupervisor(
         }
     }
 
-    private async Task<int> RunOnceAsync(string executable, ProcessJob job, CancellationToken stoppingToken)
+    private async Task<int> RunOnceAsync(string executable, string host, ProcessJob job, CancellationToken stoppingToken)
     {
-        // Read again on every start, so host, port, log level and timeout changes apply at the
-        // next restart, unlike the executable path.
+        // Read again on every start, so port, log level and timeout changes apply at the next
+        // restart, unlike the executable path and the host, which passed the loopback check.
         var config = options.CurrentValue.Guacd;
 
         var start = new ProcessStartInfo
@@ -181,7 +181,7 @@ public sealed class GuacdSupervisor(
         start.ArgumentList.Add("-b");
         // The host has already passed the loopback check in the calling method, so the engine
         // binds only there.
-        start.ArgumentList.Add(config.Host);
+        start.ArgumentList.Add(host);
         start.ArgumentList.Add("-l");
         // Invariant culture keeps the port free of group separators whatever culture the service
         // runs under.
@@ -237,7 +237,7 @@ public sealed class GuacdSupervisor(
         process.BeginErrorReadLine();
 
         logger.LogInformation("RDP engine started: pid {ProcessId}, listening on {Host}:{Port}.",
-                              process.Id, config.Host, config.Port);
+                              process.Id, host, config.Port);
 
         try
         {

@@ -72,9 +72,9 @@ public sealed class ConnectedPrintAgents
 			return;
 		}
 
-		// A reconnect between the check above and this removal could still be removed here; the
-		// identity check narrows that window rather than closing it.
-		if (this.agents.TryRemove(connection.AgentId, out _))
+		// Removed only while the entry is still the one checked above, so a reconnect that lands
+		// in between keeps its live connection.
+		if (this.agents.TryRemove(KeyValuePair.Create(connection.AgentId, existing)))
 		{
 			this.logger.LogInformation(
 				"Print agent {AgentId} (\"{MachineName}\") disconnected.",

@@ -117,9 +117,9 @@ public sealed class SessionTransferTokenStore
 			// counted once.
 			if (entry.Area is null && entry.InertUntil <= now && this.entries.TryRemove(token, out _))
 			{
-				// This may drop a newer token's ticket mapping if one was issued for the same
-				// ticket, leaving that newer token unactivatable.
-				this.byTicket.TryRemove(entry.TicketId, out _);
+				// The ticket's mapping goes only while it still points at this token, so a newer
+				// token issued for the same ticket stays activatable.
+				this.byTicket.TryRemove(KeyValuePair.Create(entry.TicketId, token));
 				removed++;
 			}
 		}

@@ -8,8 +8,11 @@ using System.Text.Json;
 using BelteRia.Application.Security;
 using BelteRia.Contracts.Admin;
 using BelteRia.Contracts.Cluster;
+using BelteRia.Domain.Authorization;
+using BelteRia.Domain.Resources;
 using BelteRia.Domain.Security;
 using BelteRia.Printing.Protocol;
+using BelteRia.Service.Admin;
 using BelteRia.Service.Api;
 using BelteRia.Service.Engine;
 using BelteRia.Service.Printing;
@@ -120,6 +123,29 @@ public sealed class AdminJobTests : IClassFixture<ServiceFactory>
         await Send<AdminAcknowledgedResponse>(new RevokeResourceRequest { ResourceId = resource.Id, PrincipalSid = BobSid });
         Assert.DoesNotContain(RemoteDesktopUsers, accounts.FindUser(BobSid)!.Groups);
         Assert.DoesNotContain((await Send<ResourceListResponse>(new ListResourcesRequest())).Grants, g => g.ResourceId == resource.Id);
+    }
+
+    [Fact]
+    public async Task Reconciliation_passes_over_an_account_windows_refuses_and_releases_the_rest()
+    {
+        var resource = await Send<ResourceResponse>(new PublishResourceRequest { Name = "Reconciled desktop", Kind = "desktop", IsEnabled = true });
+        var accounts = factory.Services.GetRequiredService<StandInAccountDatabase>();
+        var store = factory.Services.GetRequiredService<IPublishedResourceStore>();
+        await Send<GrantResponse>(new GrantResourceRequest { ResourceId = resource.Id, PrincipalName = "bob" });
+        // Bob's grant is gone without its release, and an account since deleted keeps one.
+        await store.RevokeAsync(resource.Id, BobSid);
+        await store.GrantAsync(new ResourceGrant
+        {
+            ResourceId = resource.Id,
+            PrincipalSid = "S-1-5-21-3245948582-1510619197-3615040772-1099",
+            PrincipalDisplayName = @"BELTERIA-HOST\deleted",
+            CreatedAtUtc = DateTimeOffset.UtcNow,
+        });
+
+        await factory.Services.GetRequiredService<RemoteAccessCoordinator>().ReconcileAsync();
+
+        Assert.DoesNotContain(RemoteDesktopUsers, accounts.FindUser(BobSid)!.Groups);
+        await Send<AdminAcknowledgedResponse>(new DeleteResourceRequest { Id = resource.Id });
     }
 
     [Fact]

@@ -5,6 +5,7 @@ using BelteRia.Guacamole;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 
 namespace BelteRia.Tests.Service;
@@ -49,6 +50,28 @@ public sealed class StartTests
         Assert.Equal(string.Empty, await errors);
     }
 
+    [Fact]
+    public async Task A_restarted_engine_stays_on_the_host_that_passed_the_loopback_check()
+    {
+        var folder = Directory.CreateTempSubdirectory("engine-").FullName;
+        var engine = Path.Combine(folder, "engine");
+        var hosts = Path.Combine(folder, "hosts");
+        // An engine that notes the host it was bound to, then exits at once.
+        File.WriteAllText(engine, "#!/bin/sh\necho \"$2\" >> hosts\n");
+        File.SetUnixFileMode(engine, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var options = new OptionsMonitorStub { CurrentValue = Settings(engine, "127.0.0.1", folder) };
+        var supervisor = new GuacdSupervisor(options, NullLogger<GuacdSupervisor>.Instance, TimeProvider.System, new ProvokedHandshakeFailures());
+
+        await supervisor.StartAsync(CancellationToken.None);
+        await ServiceFactory.Eventually(() => File.Exists(hosts));
+        options.CurrentValue = Settings(engine, "portal.example", folder);
+        await ServiceFactory.Eventually(() => File.ReadAllLines(hosts).Length == 2);
+        await supervisor.StopAsync(CancellationToken.None);
+
+        Assert.All(File.ReadAllLines(hosts), host => Assert.Equal("127.0.0.1", host));
+        Directory.Delete(folder, recursive: true);
+    }
+
     [Theory]
     [InlineData("guacd[7]: ERROR:\tUnable to bind", LogLevel.Error)]
     [InlineData("guacd[7]: WARNING:\tslow", LogLevel.Warning)]
@@ -86,9 +109,15 @@ public sealed class StartTests
         Assert.Contains(named, failure.Message);
     }
 
+    private static BelteRiaOptions Settings(string engine, string host, string folder) => new()
+    {
+        Guacd = new GuacdOptions { ExecutablePath = engine, Host = host },
+        Data = new DataOptions { Directory = folder },
+    };
+
     private sealed class OptionsMonitorStub : IOptionsMonitor<BelteRiaOptions>
     {
-        public BelteRiaOptions CurrentValue { get; } = new();
+        public BelteRiaOptions CurrentValue { get; set; } = new();
 
         public BelteRiaOptions Get(string? name) => CurrentValue;
 

@@ -2,6 +2,8 @@ using System.Text;
 using BelteRia.Domain.Transfers;
 using BelteRia.Service.Configuration;
 using BelteRia.Service.Sessions;
+using BelteRia.Tests.Application;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace BelteRia.Tests.Sessions;
 
@@ -79,6 +81,22 @@ public sealed class SessionTransferAreaTests : IDisposable
 
         Assert.Equal(TransferRefusal.NoProgress, refusal);
         Assert.Empty(Directory.GetFiles(area.Path));
+    }
+
+    [Fact]
+    public void AReissuedTokenStaysActivatableWhenTheOlderOneIsSwept()
+    {
+        var clock = new ManualClock();
+        var tokens = new SessionTransferTokenStore(clock, NullLogger<SessionTransferTokenStore>.Instance);
+        var area = Area(new TransferOptions());
+        tokens.Issue(area.AccountSid, "ticket-1", clock.Now.AddMinutes(1));
+        var reissued = tokens.Issue(area.AccountSid, "ticket-1", clock.Now.AddMinutes(10));
+
+        clock.Now = clock.Now.AddMinutes(2);
+        Assert.Equal(1, tokens.Sweep());
+
+        using var revocation = tokens.Activate("ticket-1", area);
+        Assert.Same(area, tokens.Resolve(reissued));
     }
 
     private SessionTransferArea Area(TransferOptions limits) =>
