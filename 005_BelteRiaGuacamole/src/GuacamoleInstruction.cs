@@ -134,6 +134,11 @@ public sealed record GuacamoleInstruction
         {
             throw new GuacamoleProtocolException("Empty instruction.");
         }
+        // An internal instruction ("0.,…") has no opcode to build an instruction from.
+        if (elements[0].Length == 0)
+        {
+            throw new GuacamoleProtocolException("Instruction has an empty opcode.");
+        }
         return new GuacamoleInstruction(elements[0], [.. elements.Skip(1)]);
     }
 

@@ -42,15 +42,7 @@ public sealed class GuacamoleInstructionReader
                 // The ';' is left out, as Parse expects; Measure has already checked the UTF-8.
                 var body = Encoding.UTF8.GetString(buffer, start, length - 1);
                 start += length;
-                try
-                {
-                    return GuacamoleInstruction.Parse(body);
-                }
-                catch (ArgumentException exception)
-                {
-                    // An empty opcode parses, but no instruction can be built from it.
-                    throw new GuacamoleProtocolException("Instruction has an empty opcode.", exception);
-                }
+                return GuacamoleInstruction.Parse(body);
             }
 
             MakeRoom();

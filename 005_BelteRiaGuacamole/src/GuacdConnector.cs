@@ -198,14 +198,7 @@ public sealed class GuacdConnector
             }
             count += read;
         }
-        try
-        {
-            return GuacamoleInstruction.Parse(Encoding.UTF8.GetString(buffer, 0, count - 1));
-        }
-        catch (ArgumentException exception)
-        {
-            throw new GuacamoleProtocolException("The engine answered with an empty opcode.", exception);
-        }
+        return GuacamoleInstruction.Parse(Encoding.UTF8.GetString(buffer, 0, count - 1));
     }
 
     private static Version? ParseVersion(string element) =>

@@ -29,7 +29,6 @@ public sealed class GuacdHealthProbe
         ArgumentNullException.ThrowIfNull(endpoint);
         ArgumentException.ThrowIfNullOrWhiteSpace(protocol);
 
-        var startedAt = timeProvider.GetUtcNow();
         var stopwatch = Stopwatch.StartNew();
 
         using var client = new TcpClient();
@@ -116,7 +115,7 @@ public sealed class GuacdHealthProbe
         }
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
-            return Finish(GuacdHealthState.ProtocolError,
+            return Finish(GuacdHealthState.TimedOut,
                 $"The engine did not complete the handshake within {endpoint.HandshakeTimeout.TotalSeconds:0.#}s.");
         }
         catch (GuacamoleProtocolException exception)
@@ -128,8 +127,8 @@ public sealed class GuacdHealthProbe
             return Finish(GuacdHealthState.Unreachable, exception.Message);
         }
 
-        // Every outcome shares one start time and one stopwatch, so Elapsed covers connect plus
-        // handshake.
+        // Every outcome shares one stopwatch, so Elapsed covers connect plus handshake, and
+        // CheckedAtUtc is read as the result is built, when the probe completes.
         GuacdHealth Finish(
             GuacdHealthState state,
             string? detail,
@@ -140,7 +139,7 @@ public sealed class GuacdHealthProbe
                 State = state,
                 Endpoint = endpoint.ToString(),
                 Elapsed = stopwatch.Elapsed,
-                CheckedAtUtc = startedAt,
+                CheckedAtUtc = timeProvider.GetUtcNow(),
                 Detail = detail,
                 ProtocolVersion = version,
                 ParameterCount = parameters,
@@ -156,7 +155,6 @@ public sealed class GuacdHealthProbe
     {
         ArgumentNullException.ThrowIfNull(endpoint);
 
-        var startedAt = timeProvider.GetUtcNow();
         var stopwatch = Stopwatch.StartNew();
         using var client = new TcpClient();
 
@@ -184,7 +182,7 @@ public sealed class GuacdHealthProbe
                 State = state,
                 Endpoint = endpoint.ToString(),
                 Elapsed = stopwatch.Elapsed,
-                CheckedAtUtc = startedAt,
+                CheckedAtUtc = timeProvider.GetUtcNow(),
                 Detail = detail,
             };
     }

@@ -36,6 +36,12 @@ public sealed class GuacamoleInstructionReaderTests
     }
 
     [Fact]
+    public void ParseRefusesAnInternalInstructionAsAProtocolError()
+    {
+        Assert.Throws<GuacamoleProtocolException>(() => GuacamoleInstruction.Parse("0.,1.x"));
+    }
+
+    [Fact]
     public async Task RejectsInvalidUtf8()
     {
         var reader = new GuacamoleInstructionReader(new MemoryStream([(byte)'1', (byte)'.', 0xFF, (byte)';']), 8, 24);

@@ -15,7 +15,7 @@ public sealed class GuacdHealthProbeTests
     [InlineData("5.ready,1.x;", false, GuacdHealthState.ProtocolError)]
     [InlineData("4.args,13.VERSION_1_5_0;", false, GuacdHealthState.ProtocolError)]
     [InlineData("", false, GuacdHealthState.ProtocolUnsupported)] // hangs up without answering
-    [InlineData("", true, GuacdHealthState.ProtocolError)]        // stays silent past the handshake timeout
+    [InlineData("", true, GuacdHealthState.TimedOut)]             // stays silent past the handshake timeout
     public async Task ClassifiesTheEngineAnswerToSelect(string answer, bool holdOpen, GuacdHealthState expected)
     {
         using var listener = new TcpListener(IPAddress.Loopback, 0);
