@@ -64,19 +64,33 @@ public sealed class PendingEnrolmentStore : IDisposable
         ArgumentException.ThrowIfNullOrWhiteSpace(portalToken);
 
         var secret = TimeBasedOneTimePassword.NewSecret();
+        Entry? superseded = null;
 
+        // The factory that ran last is the one whose result was stored, so superseded ends as the
+        // entry actually replaced, or null when the seed was added.
         entries.AddOrUpdate(
             portalToken,
-            _ => new Entry(secret, time.GetUtcNow()),
+            _ =>
+            {
+                superseded = null;
+                return new Entry(secret, time.GetUtcNow());
+            },
             (_, previous) =>
             {
-                // Zero the superseded seed before dropping it: a code the operator waited
-                // for and refreshed away must not still be derivable if the heap leaks.
-                CryptographicOperations.ZeroMemory(previous.Secret);
+                // Only noted here: a Take may remove this entry before the update lands, and its
+                // seed is then the caller's.
+                superseded = previous;
                 // The replacement gets a fresh timestamp, so refreshing restarts the ten minutes.
                 return new Entry(secret, time.GetUtcNow());
             }
         );
+
+        // Zero the superseded seed once it is out of the store: a code the operator waited for
+        // and refreshed away must not still be derivable if the heap leaks.
+        if (superseded is not null)
+        {
+            CryptographicOperations.ZeroMemory(superseded.Secret);
+        }
 
         // A copy, not the stored array — the caller renders this, and nothing here may
         // hand out a reference into the store that a later Forget would zero underneath it.
@@ -150,11 +164,11 @@ public sealed class PendingEnrolmentStore : IDisposable
                 continue;
             }
 
-            // Another request may have taken or forgotten this token since enumeration began; only
-            // entries removed here are zeroed and counted.
-            if (entries.TryRemove(pair.Key, out var entry))
+            // Another request may have taken, forgotten or offered this token again since
+            // enumeration began; only the expired entry read here is removed, zeroed and counted.
+            if (entries.TryRemove(pair))
             {
-                CryptographicOperations.ZeroMemory(entry.Secret);
+                CryptographicOperations.ZeroMemory(pair.Value.Secret);
                 removed++;
             }
         }
