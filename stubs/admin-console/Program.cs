@@ -1,4 +1,4 @@
-// Stands in for the admin console (001), a WPF program that builds here and runs only on Windows.
+// Stands in for the admin console (src/BelteRia.AdminConsole), a WPF program that builds here and runs only on Windows.
 // It sends one admin request, written as the channel's own JSON (for example
 // {"$type":"list-resources"}), through AdminChannelClient on this machine's admin pipe, and prints
 // the service's answer as JSON.
