@@ -177,7 +177,7 @@ public sealed class HttpsCertificateResolver : IHttpsCertificateResolver
     private static X509Certificate2 CreateSelfSigned(HttpsCertificateSelection selection)
     {
         // With no subject, the machine name becomes both the CN and the first DNS name.
-        string subjectName = string.IsNullOrWhiteSpace(selection.SubjectName) ? Environment.MachineName : selection.SubjectName!;
+        string subjectName = string.IsNullOrWhiteSpace(selection.SubjectName) ? Environment.MachineName : selection.SubjectName;
 
         using RSA key = RSA.Create(2048);
         CertificateRequest request = new($"CN={subjectName}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
