@@ -116,22 +116,22 @@ public sealed record SemanticVersion : IComparable<SemanticVersion>
 			return 1;
 		}
 
-		int module = Major.CompareTo(other.Major);
-		if (module != 0)
+		int comparison = Major.CompareTo(other.Major);
+		if (comparison != 0)
 		{
-			return module;
+			return comparison;
 		}
 
-		module = Minor.CompareTo(other.Minor);
-		if (module != 0)
+		comparison = Minor.CompareTo(other.Minor);
+		if (comparison != 0)
 		{
-			return module;
+			return comparison;
 		}
 
-		module = Patch.CompareTo(other.Patch);
-		if (module != 0)
+		comparison = Patch.CompareTo(other.Patch);
+		if (comparison != 0)
 		{
-			return module;
+			return comparison;
 		}
 
 		if (!IsPrerelease && !other.IsPrerelease)
@@ -153,10 +153,10 @@ public sealed record SemanticVersion : IComparable<SemanticVersion>
 		int count = Math.Min(PrereleaseIdentifiers.Count, other.PrereleaseIdentifiers.Count);
 		for (int i = 0; i < count; i++)
 		{
-			int module2 = CompareIdentifiers(PrereleaseIdentifiers[i], other.PrereleaseIdentifiers[i]);
-			if (module2 != 0)
+			int identifierComparison = CompareIdentifiers(PrereleaseIdentifiers[i], other.PrereleaseIdentifiers[i]);
+			if (identifierComparison != 0)
 			{
-				return module2;
+				return identifierComparison;
 			}
 		}
 
@@ -173,14 +173,13 @@ public sealed record SemanticVersion : IComparable<SemanticVersion>
 		bool rightNumeric = TryParseNumericIdentifier(right, out uint rightValue);
 		// Numeric identifiers always sort below alphanumeric ones, so "-1" < "-alpha". Two
 		// numerics compare by value, so "2" < "10".
-		int comparison = leftNumeric
+		return leftNumeric
 			? rightNumeric
 				? leftValue.CompareTo(rightValue)
 				: -1
 			: rightNumeric
 				? 1
 				: string.CompareOrdinal(left, right); // ASCII: the contract's byte comparison
-		return comparison;
 	}
 
 	/// <summary>A pure numeral with no leading zeros and no overflow.</summary>
