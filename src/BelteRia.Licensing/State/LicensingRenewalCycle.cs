@@ -174,7 +174,7 @@ public sealed class LicensingRenewalCycle
         ulong reportedCounter = state.ReportedCounter + 1UL;
 
         // A fresh nonce for every attempt.
-        byte[] telemetryCbor = RenewalRequest.Build(
+        byte[] requestBody = RenewalRequest.Build(
             await telemetryProvider.CaptureAsync(cancellationToken).ConfigureAwait(false),
             reportedCounter,
             lastServerTime,
@@ -194,7 +194,7 @@ public sealed class LicensingRenewalCycle
             "POST",
             requestPath,
             query: null,
-            telemetryCbor,
+            requestBody,
             installationId,
             signingKey,
             wallClock.GetUtcNow(),
@@ -208,7 +208,7 @@ public sealed class LicensingRenewalCycle
                 HttpMethod.Post,
                 new Uri(environment.ManagerBaseUrl, requestPath),
                 headers,
-                telemetryCbor,
+                requestBody,
                 cancellationToken).ConfigureAwait(false);
         }
         catch (Exception exception) when (
