@@ -53,7 +53,7 @@ public sealed class ManagerKeyManifest
 
     /// <summary>
     /// The key ids carrying the explicit <c>revoked</c> bit (spec §6.4 rule 1). These are the
-    /// only ids added to a <see cref="LicensingClientState" />'s revocation set; absence from
+    /// only ids added to a <see cref="KeyManifestState" />'s revocation set; absence from
     /// the manifest is never a revocation signal.
     /// </summary>
     public IReadOnlySet<string> RevokedKeyIds => this.Keys
