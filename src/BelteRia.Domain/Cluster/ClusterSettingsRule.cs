@@ -68,8 +68,7 @@ public static class ClusterSettingsRule
         }
 
         var digits = value.Replace(" ", string.Empty).Trim();
-        var shapeOk = digits.Length is 40 or 64;
-        if (!shapeOk)
+        if (digits.Length is not (40 or 64))
         {
             return false;
         }
@@ -89,24 +88,24 @@ public static class ClusterSettingsRule
             return false;
         }
 
-        var parts = sid.Trim();
+        var trimmed = sid.Trim();
 
         // Exact match after trimming; comparison ignores case, so "s-1-1-0" is refused too.
-        if (TooBroadForTheClusterChannel.Contains(parts))
+        if (TooBroadForTheClusterChannel.Contains(trimmed))
         {
             return true;
         }
 
         // Only domain account SIDs carry a variable domain part, so only these get the RID check.
-        if (!parts.StartsWith("S-1-5-21-", System.StringComparison.OrdinalIgnoreCase))
+        if (!trimmed.StartsWith("S-1-5-21-", System.StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }
 
         // The RID is the last dash-separated part: "S-1-5-21-1-2-3-513" yields "513" and is
         // refused, "-512" passes.
-        var lastDash = parts.LastIndexOf('-');
-        return lastDash >= 0 && TooBroadDomainRids.Contains(parts[(lastDash + 1)..]);
+        var lastDash = trimmed.LastIndexOf('-');
+        return lastDash >= 0 && TooBroadDomainRids.Contains(trimmed[(lastDash + 1)..]);
     }
 
     /// <summary>
