@@ -52,6 +52,6 @@ public enum ClusterSettingsRejection
     /// </summary>
     CertificateThumbprintOutsideAccessNode,
 
-    /// <summary>A pin is a SHA-256 fingerprint: 64 hex characters, nothing else.</summary>
+    /// <summary>A pin is a SHA-256 or SHA-1 fingerprint: 64 or 40 hex characters, nothing else.</summary>
     CertificateThumbprintMalformed,
 }
