@@ -122,9 +122,9 @@ public static class InstructionBoundary
         var start = position;
         string? opcode = null;
         string? firstArgument = null;
-        string? fileName = null;
-        var firstArgumentStart = 0;
-        var firstArgumentLength = 0;
+        string? mediaType = null;
+        var payloadStart = 0;
+        var payloadLength = 0;
         var element = 0;
 
         while (true)
@@ -148,12 +148,12 @@ public static class InstructionBoundary
             }
             else if (element == 2 && opcode == "file")
             {
-                fileName = DecodeAscii(value, 128);
+                mediaType = DecodeAscii(value, 128);
             }
             else if (element == 2 && opcode == "blob")
             {
-                firstArgumentStart = valueStart;
-                firstArgumentLength = valueLength;
+                payloadStart = valueStart;
+                payloadLength = valueLength;
             }
 
             element++;
@@ -166,8 +166,8 @@ public static class InstructionBoundary
         // The first argument is the stream index. The offsets are byte positions within the
         // scanned buffer.
         streamInstruction = opcode is "file" or "ack" or "blob" or "end" && firstArgument is not null
-            ? new GuacamoleStreamInstruction(opcode, firstArgument, fileName, start, position - start,
-                firstArgumentStart, firstArgumentLength)
+            ? new GuacamoleStreamInstruction(opcode, firstArgument, mediaType, start, position - start,
+                payloadStart, payloadLength)
             : null;
         return true;
     }
