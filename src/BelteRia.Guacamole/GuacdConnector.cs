@@ -107,11 +107,10 @@ public sealed class GuacdConnector
         var offered = names.Count > 0 ? ParseVersion(names[0]) : null;
         var version = offered is null ? new Version(1, 0, 0) : offered < Latest ? offered : Latest;
 
-        var dpi = display.Dpi.ToString(CultureInfo.InvariantCulture);
         await SendAsync(stream, new GuacamoleInstruction("size",
             display.Width.ToString(CultureInfo.InvariantCulture),
             display.Height.ToString(CultureInfo.InvariantCulture),
-            dpi), cancellationToken).ConfigureAwait(false);
+            display.Dpi.ToString(CultureInfo.InvariantCulture)), cancellationToken).ConfigureAwait(false);
         await SendAsync(stream, new GuacamoleInstruction("audio", [.. display.AudioMimetypes]), cancellationToken).ConfigureAwait(false);
         await SendAsync(stream, new GuacamoleInstruction("video", [.. display.VideoMimetypes]), cancellationToken).ConfigureAwait(false);
         await SendAsync(stream, new GuacamoleInstruction("image", [.. display.ImageMimetypes]), cancellationToken).ConfigureAwait(false);
