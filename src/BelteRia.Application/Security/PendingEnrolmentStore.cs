@@ -6,7 +6,7 @@ namespace BelteRia.Application.Security;
 
 /// <summary>
 /// Holds the one-time-password seeds offered by the portal QR code until the phone scans
-/// them (design §16.2.5). The code is <b>not</b> the enrolment password — it is the proof
+/// them. The code is <b>not</b> the enrolment password — it is the proof
 /// that this phone is the one whose screen the operator is looking at — so a lost or
 /// shared phone cannot enrol itself by knowing a shared secret: it also has to be in
 /// front of the portal at that moment.
@@ -27,8 +27,8 @@ namespace BelteRia.Application.Security;
 public sealed class PendingEnrolmentStore : IDisposable
 {
     /// <summary>
-    /// How long a QR code stays scannable — design §16.2.5's "'that expired' is a failure
-    /// message, not a crash". Ten minutes: generous for opening a phone, short enough that
+    /// How long a QR code stays scannable; past it, "that expired" is a failure message, not
+    /// a crash. Ten minutes: generous for opening a phone, short enough that
     /// an abandoned page does not leave a scannable code behind.
     /// </summary>
     public static TimeSpan Lifetime { get; } = TimeSpan.FromMinutes(10);
@@ -51,7 +51,7 @@ public sealed class PendingEnrolmentStore : IDisposable
     /// <summary>
     /// Offers a new seed for <paramref name="portalToken"/>, replacing any seed already
     /// pending for it (refreshing the page issues a fresh code, and the old token must
-    /// stop being usable — design §16.2.5).
+    /// stop being usable).
     /// </summary>
     /// <remarks>
     /// Returns the seed rather than a code, so the same value can be rendered as the QR
@@ -101,7 +101,7 @@ public sealed class PendingEnrolmentStore : IDisposable
     /// Returns the seed offered for <paramref name="portalToken"/>, <b>consuming</b> it.
     /// </summary>
     /// <returns>The seed, or <c>null</c> — no code was offered for this page, its code has
-    /// expired (design §16.2.5), or another phone has already scanned it.</returns>
+    /// expired, or another phone has already scanned it.</returns>
     /// <remarks>
     /// Taking is deletion, not a read. The QR code is single-use by design: once a phone
     /// has scanned it, that exact seed must never verify a second handset — otherwise two
@@ -132,7 +132,7 @@ public sealed class PendingEnrolmentStore : IDisposable
 
     /// <summary>
     /// Discards any seed offered for <paramref name="portalToken"/> — the enrolment was
-    /// cancelled or completed, and its code must stop being usable (design §16.2.5).
+    /// cancelled or completed, and its code must stop being usable.
     /// </summary>
     public void Forget(string portalToken)
     {
