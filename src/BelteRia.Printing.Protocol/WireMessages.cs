@@ -107,7 +107,7 @@ public sealed record AgentMessage
     ///
     /// <para>
     /// A full set instead of add/remove events is deliberate, and the inverse
-    /// of what printing issue #26 decided for the gateway's roster. That roster
+    /// of what was decided for the gateway's roster. That roster
     /// lives in shared mutable state changed from two directions concurrently
     /// and read without locking, so events were required there. Here the agent
     /// polls — which serialises every change — and printer configuration holds a
@@ -146,8 +146,8 @@ public sealed record AgentMessage
     public string? Reason { get; init; }
 
     /// <summary>
-    /// Which binding a <see cref="KindBindingDecision"/> grants or denies
-    /// (issue #36). Echoed from the binding request the agent received, so a
+    /// Which binding a <see cref="KindBindingDecision"/> grants or denies.
+    /// Echoed from the binding request the agent received, so a
     /// stale reply cannot satisfy a re-issued request: the gateway matches the
     /// echo against the id it is currently waiting on.
     /// </summary>
@@ -221,7 +221,7 @@ public sealed record GatewayMessage
 
     /// <summary>
     /// Which printer the job is for, by the <i>name</i> this gateway bound to
-    /// the uplink identity (design decision 4), so the agent can hand the
+    /// the uplink identity, so the agent can hand the
     /// rendering pipeline a printer that means the same thing at every hop.
     /// </summary>
     [JsonPropertyName("printer")]
@@ -230,7 +230,7 @@ public sealed record GatewayMessage
     /// <summary>
     /// The payload length, announced before the payload is streamed behind it.
     /// Length-prefixed rather than delimiter-terminated so the receiver can
-    /// refuse an oversize payload before reading any of it (issue #26): a
+    /// refuse an oversize payload before reading any of it: a
     /// declared length already past the cap is refused on the announcement
     /// alone. A payload that <i>overruns</i> its declared length is still
     /// refused while reading - the declaration is verified, not trusted.
@@ -240,7 +240,7 @@ public sealed record GatewayMessage
 
     /// <summary>
     /// Which binding a <see cref="KindBindingRequest"/> is asking about. The
-    /// gateway assigns it (design decision 3) and never reuses one;
+    /// gateway assigns it and never reuses one;
     /// <see cref="AgentMessage.BindingId"/> echoes it back verbatim, which is
     /// how the gateway matches a decision to the request it still wants.
     /// </summary>
@@ -249,7 +249,7 @@ public sealed record GatewayMessage
 
     /// <summary>
     /// An identity the <i>sending portal</i> vouches for, never the gateway:
-    /// the cloud knows its own tenants (design decision 2). Carried to the agent
+    /// the cloud knows its own tenants. Carried to the agent
     /// for its consent prompt ("allow Location X …"); it must not be trusted
     /// beyond that prompt, and never keys anything here.
     /// </summary>
