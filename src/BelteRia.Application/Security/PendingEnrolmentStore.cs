@@ -13,12 +13,12 @@ namespace BelteRia.Application.Security;
 /// </summary>
 /// <remarks>
 /// <para>
-/// **In memory, not in the database.** A portal token exists only while a browser is open
+/// <b>In memory, not in the database.</b> A portal token exists only while a browser is open
 /// on the pairing page, so its secret is an operational value, not durable configuration —
 /// and a durable one would outlive both, which is how an abandoned enrolment lingers.
 /// </para>
 /// <para>
-/// **No disk either.** A lost process takes the seed with it, which is correct: a pending
+/// <b>No disk either.</b> A lost process takes the seed with it, which is correct: a pending
 /// handset is something to be redone, and it has lost nothing but a link that was about to
 /// be scanned.
 /// </para>
