@@ -3,14 +3,14 @@ using BelteRia.Contracts.Admin;
 namespace BelteRia.AdminConsole.Services;
 
 /// <summary>
-/// Thin client over the admin web API.
+/// Thin client over the admin channel.
 /// </summary>
 public interface IAdminGateway
 {
-    /// <summary>Service metadata: version, store name, health/log URLs.</summary>
+    /// <summary>Service metadata: version, build, start time and cluster role.</summary>
     Task<AdminResult<ServiceInfoResponse>> GetServiceInfoAsync(CancellationToken cancellationToken = default);
 
-    /// <summary>The engine health/runtime patterns: ready, no-worker, worker-failed, relaunches.</summary>
+    /// <summary>The engine's latest health reading.</summary>
     Task<AdminResult<EngineHealthResponse>> GetEngineHealthAsync(CancellationToken cancellationToken = default);
 
     /// <summary>The server certificate currently bound, if any.</summary>
@@ -49,10 +49,10 @@ public interface IAdminGateway
     /// <summary>Active tunnel sessions.</summary>
     Task<AdminResult<SessionListResponse>> ListSessionsAsync(CancellationToken cancellationToken = default);
 
-    /// <summary>Asks the engine to drop a tunnel session.</summary>
+    /// <summary>Cuts a tunnel session's connection and leaves its Windows session running.</summary>
     Task<AdminResult<AdminAcknowledgedResponse>> DisconnectSessionAsync(string connectionId, CancellationToken cancellationToken = default);
 
-    /// <summary>Push-ends a tunnel session.</summary>
+    /// <summary>Cuts a tunnel session's connection and logs its Windows session off.</summary>
     Task<AdminResult<AdminAcknowledgedResponse>> EndSessionAsync(string connectionId, CancellationToken cancellationToken = default);
 
     /// <summary>Recent audit records (defaults to 200).</summary>

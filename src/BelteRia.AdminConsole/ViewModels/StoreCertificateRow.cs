@@ -3,7 +3,7 @@ using BelteRia.Contracts.Admin;
 
 namespace BelteRia.AdminConsole.ViewModels;
 
-/// <summary>One entry of the Remote Control certificate inventory (read-only).</summary>
+/// <summary>One entry of the Windows certificate store listing (read-only).</summary>
 public sealed class StoreCertificateRow
 {
     /// <summary>The server's entry.</summary>
