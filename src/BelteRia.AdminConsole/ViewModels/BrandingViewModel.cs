@@ -266,14 +266,14 @@ public sealed class BrandingViewModel : PageViewModel
     {
         var request = new SetBrandingTextsRequest
         {
-            CustomerName = Blank(customerName),
-            PageTitle = Blank(pageTitle),
-            WelcomeText = Blank(welcomeText),
-            LegalNotice = Blank(legalNotice),
-            FooterText = Blank(footerText),
-            SupportInfo = Blank(supportInfo),
+            CustomerName = NullIfBlank(customerName),
+            PageTitle = NullIfBlank(pageTitle),
+            WelcomeText = NullIfBlank(welcomeText),
+            LegalNotice = NullIfBlank(legalNotice),
+            FooterText = NullIfBlank(footerText),
+            SupportInfo = NullIfBlank(supportInfo),
             ShowDomainField = showDomainField,
-            DefaultLanguage = Blank(defaultLanguage),
+            DefaultLanguage = NullIfBlank(defaultLanguage),
             // Only relevant when specific languages are offered: if all are
             // ticked, "no restriction" (empty list) is saved.
             AvailableLanguages = Languages.All(option => option.IsOffered)
@@ -294,7 +294,7 @@ public sealed class BrandingViewModel : PageViewModel
     /// Whitespace-only input is sent as null rather than empty, which Apply later shows as an empty
     /// field again.
     /// </summary>
-    private static string? Blank(string value) =>
+    private static string? NullIfBlank(string value) =>
         string.IsNullOrWhiteSpace(value) ? null : value.Trim();
 
     private void Apply(BrandingResponse branding)
