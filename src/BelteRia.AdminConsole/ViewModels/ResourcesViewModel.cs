@@ -340,8 +340,7 @@ public sealed class ResourcesViewModel : PageViewModel
     private async Task ResolveAsync()
     {
         // A failed lookup stores null, which clears any earlier result and its warnings.
-        var resolved = await RunAsync(() => Gateway.ResolvePrincipalAsync(PrincipalName, default)).ConfigureAwait(true);
-        resolvedPrincipal = resolved;
+        resolvedPrincipal = await RunAsync(() => Gateway.ResolvePrincipalAsync(PrincipalName, default)).ConfigureAwait(true);
         Raise(nameof(ResolvedPrincipal));
         Raise(nameof(HasResolvedPrincipal));
         Raise(nameof(PrincipalWarning));

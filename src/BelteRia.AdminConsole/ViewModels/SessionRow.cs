@@ -1,7 +1,5 @@
 using System.Globalization;
 using BelteRia.AdminConsole.Localization;
-using BelteRia.AdminConsole.Mvvm;
-using BelteRia.AdminConsole.Services;
 using BelteRia.Contracts.Admin;
 
 namespace BelteRia.AdminConsole.ViewModels;

@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Diagnostics.CodeAnalysis;
 using BelteRia.AdminConsole.Localization;
 using BelteRia.AdminConsole.Mvvm;
 using BelteRia.AdminConsole.Services;
