@@ -36,7 +36,7 @@ public sealed class SqlitePortalBrandingStore(
         // every value falls back to the product default.
         var colors = await context.Branding
             .AsNoTracking()
-            .SingleOrDefaultAsync(entity => entity.Id == 1, cancellationToken)
+            .SingleOrDefaultAsync(entity => entity.Id == BrandingRecord.SingletonId, cancellationToken)
             .ConfigureAwait(false);
 
         // All asset rows are loaded at once; there are at most three kinds, and Describe picks
@@ -114,7 +114,7 @@ public sealed class SqlitePortalBrandingStore(
         CancellationToken cancellationToken)
     {
         var existing = await context.Branding
-            .SingleOrDefaultAsync(entity => entity.Id == 1, cancellationToken)
+            .SingleOrDefaultAsync(entity => entity.Id == BrandingRecord.SingletonId, cancellationToken)
             .ConfigureAwait(false);
         if (existing is not null)
         {
@@ -125,7 +125,7 @@ public sealed class SqlitePortalBrandingStore(
         var product = PortalBranding.Product;
         var created = new BrandingRecord
         {
-            Id = 1,
+            Id = BrandingRecord.SingletonId,
             PrimaryColor = product.Primary.Value,
             AccentColor = product.Accent.Value,
             BackgroundColor = product.Background.Value,

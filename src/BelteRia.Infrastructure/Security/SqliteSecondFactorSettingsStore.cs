@@ -22,7 +22,7 @@ public sealed class SqliteSecondFactorSettingsStore(
         await using var context = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var record = await context.SecondFactorSettings
             .AsNoTracking()
-            .FirstOrDefaultAsync(entity => entity.Id == 1, cancellationToken)
+            .FirstOrDefaultAsync(entity => entity.Id == SecondFactorSettingsRecord.SingletonId, cancellationToken)
             .ConfigureAwait(false);
         if (record is null)
         {
@@ -52,7 +52,7 @@ public sealed class SqliteSecondFactorSettingsStore(
     {
         await using var context = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var record = await context.SecondFactorSettings
-            .FirstOrDefaultAsync(entity => entity.Id == 1, cancellationToken)
+            .FirstOrDefaultAsync(entity => entity.Id == SecondFactorSettingsRecord.SingletonId, cancellationToken)
             .ConfigureAwait(false);
         if (record is null)
         {
