@@ -1,7 +1,7 @@
 namespace BelteRia.Infrastructure.Persistence;
 
 /// <summary>
-/// The single branding row (§5). Id is always 1.
+/// The single branding row. Id is always 1.
 /// </summary>
 public sealed class BrandingRecord
 {
@@ -40,7 +40,7 @@ public sealed class BrandingRecord
     /// </summary>
     public bool ShowDomainField { get; set; }
     public string? DefaultLanguage { get; set; }
-    // CSV of language codes for the login switcher (§13).
+    // CSV of language codes for the login switcher.
     public string? AvailableLanguages { get; set; }
     public required DateTimeOffset UpdatedAtUtc { get; set; }
 }

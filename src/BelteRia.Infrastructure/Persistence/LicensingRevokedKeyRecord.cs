@@ -1,7 +1,7 @@
 namespace BelteRia.Infrastructure.Persistence;
 
 /// <summary>
-/// Durably revoked signing key ids (§3.6).
+/// Durably revoked signing key ids.
 /// </summary>
 public sealed class LicensingRevokedKeyRecord
 {

@@ -1,7 +1,7 @@
 namespace BelteRia.Infrastructure.Persistence;
 
 /// <summary>
-/// Singleton persistence for the agent's licensing state (§3.3, §5): the
+/// Singleton persistence for the agent's licensing state: the
 /// currently-installed signed manifest bytes plus the highest accepted
 /// manifest epoch, the currently-installed signed lease bytes plus the
 /// signing key id it claims, and the persisted trusted-time watermarks.

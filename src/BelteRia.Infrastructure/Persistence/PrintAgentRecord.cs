@@ -1,7 +1,7 @@
 namespace BelteRia.Infrastructure.Persistence;
 
 /// <summary>
-/// A print agent's durable identity (spec Phase T2 §6). <see cref="TokenHash"/>
+/// A print agent's durable identity. <see cref="TokenHash"/>
 /// is the SHA-256 of the cleartext bearer token, which lives only on the
 /// agent's machine — the server never stores it reversibly. It is NOT a
 /// <see cref="ProtectedSecret"/>: this token is only ever compared (hashed and

@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore.Storage;
 namespace BelteRia.Infrastructure.Persistence;
 
 /// <summary>
-/// Prepares the database schema (§3.2).
+/// Prepares the database schema.
 ///
 /// A missing file means a first run and is created by migration. A file with
 /// migration history is brought up to date by applying whatever is pending.

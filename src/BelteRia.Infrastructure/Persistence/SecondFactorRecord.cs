@@ -1,7 +1,7 @@
 namespace BelteRia.Infrastructure.Persistence;
 
 /// <summary>
-/// A principal enrolled for second-factor login (spec §7/§12). The TOTP
+/// A principal enrolled for second-factor login. The TOTP
 /// secret is stored protected.
 /// </summary>
 public sealed class SecondFactorRecord

@@ -1,7 +1,7 @@
 namespace BelteRia.Infrastructure.Persistence;
 
 /// <summary>
-/// The admin-set second-factor mode — spec §10.3. A single row; Id is
+/// The admin-set second-factor mode. A single row; Id is
 /// always 1.
 /// </summary>
 public sealed class SecondFactorSettingsRecord

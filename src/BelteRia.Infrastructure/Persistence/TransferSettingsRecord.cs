@@ -1,7 +1,7 @@
 namespace BelteRia.Infrastructure.Persistence;
 
 /// <summary>
-/// The admin's transfer-area policy (spec §11.1): whether transfers are
+/// The admin's transfer-area policy: whether transfers are
 /// enabled, the storage location and the upload/download toggles.
 /// Id is always 1.
 /// </summary>
