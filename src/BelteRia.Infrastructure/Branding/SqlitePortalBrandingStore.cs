@@ -34,7 +34,7 @@ public sealed class SqlitePortalBrandingStore(
 
         // Only row 1 is ever read or written; a missing row means nothing has been saved yet and
         // every value falls back to the product default.
-        var colors = await context.Branding
+        var row = await context.Branding
             .AsNoTracking()
             .SingleOrDefaultAsync(entity => entity.Id == BrandingRecord.SingletonId, cancellationToken)
             .ConfigureAwait(false);
@@ -49,14 +49,14 @@ public sealed class SqlitePortalBrandingStore(
         var product = PortalBranding.Product;
         return new PortalBranding
         {
-            Primary = Color(colors?.PrimaryColor, product.Primary),
-            Accent = Color(colors?.AccentColor, product.Accent),
-            Background = Color(colors?.BackgroundColor, product.Background),
-            Texts = Texts(colors),
+            Primary = Color(row?.PrimaryColor, product.Primary),
+            Accent = Color(row?.AccentColor, product.Accent),
+            Background = Color(row?.BackgroundColor, product.Background),
+            Texts = Texts(row),
             Logo = Describe(assetRows, BrandingAssetKind.Logo),
             BackgroundImage = Describe(assetRows, BrandingAssetKind.Background),
             Favicon = Describe(assetRows, BrandingAssetKind.Favicon),
-            UpdatedAtUtc = colors?.UpdatedAtUtc,
+            UpdatedAtUtc = row?.UpdatedAtUtc,
         };
     }
 

@@ -24,7 +24,7 @@ public sealed class SqliteHttpsCertificateStore : IHttpsCertificateStore
     private readonly ISecretProtector protector;
     private readonly TimeProvider timeProvider;
 
-    /// <summary>Creates the SQLite/PostgreSQL HTTPS certificate store.</summary>
+    /// <summary>Creates the SQLite HTTPS certificate store.</summary>
     public SqliteHttpsCertificateStore(
         IDbContextFactory<BelteRiaDbContext> contextFactory,
         ISecretProtector protector,

@@ -67,8 +67,8 @@ public sealed class SqliteInstallationIdentityStore : IInstallationIdentityStore
             .ConfigureAwait(false);
         if (entity is null)
         {
-            // The new record leaves Id unset, so it depends on the database assigning 1 to the
-            // first row; otherwise LoadAsync will not find it.
+            // The new record leaves Id at its default, the singleton id 1, which is the row
+            // LoadAsync reads.
             entity = new InstallationIdentityRecord
             {
                 InstallationId = identity.InstallationId,
