@@ -32,9 +32,7 @@ public static class SchemaInitializer
 
         // Asks the provider whether the file exists without creating it, so a missing file is not
         // mistaken for an empty one.
-        var exists = context.Database.GetService<IRelationalDatabaseCreator>().Exists();
-
-        if (!exists)
+        if (!context.Database.GetService<IRelationalDatabaseCreator>().Exists())
         {
             // Migrate creates the file and applies every migration, recording them in the history
             // table.
@@ -93,8 +91,7 @@ public static class SchemaInitializer
 
         // SQLite returns COUNT as a 64-bit integer; converting with the invariant culture keeps
         // the result culture-independent.
-        var count = Convert.ToInt64(command.ExecuteScalar(), System.Globalization.CultureInfo.InvariantCulture);
-        return count > 0;
+        return Convert.ToInt64(command.ExecuteScalar(), System.Globalization.CultureInfo.InvariantCulture) > 0;
     }
 
     private static long CountUserTables(BelteRiaDbContext context)
