@@ -30,7 +30,7 @@ namespace BelteRia.Service.Api;
 /// decided by the <b>Role</b> setting, and a request here on the wrong one is refused.
 ///
 /// <para>Authentication is Negotiate, on the machine account. Its only question here is
-/// <i>is an Qualavo node</i> — for which {@link ClusterNodeAuthorization} has one rule, the
+/// <i>is an Qualavo node</i> — for which <see cref="ClusterNodeAuthorization"/> has one rule, the
 /// configured list of allowed node SIDs. The caller being a node proves the hop, not the
 /// user.</para>
 /// </summary>
@@ -287,7 +287,7 @@ public static class ClusterEndpoints
     /// serves this channel.
     ///
     /// <para>Authenticated first (the question has to be asked of <i>someone</i>, so it is
-    /// asked of the connection); authorised second. {@link ClusterChannel.Decide} is the
+    /// asked of the connection); authorised second. <see cref="ClusterChannel.Decide"/> is the
     /// whole of the rule, so it is tested directly rather than through this bridge.</para>
     /// </summary>
     private static async ValueTask<object?> AuthorizeNodeAsync(

@@ -59,7 +59,7 @@ public sealed class LoginPayload : IDisposable
     ///
     /// <para>A span rather than a string because there is no way to erase one: a managed
     /// string cannot be zeroed, and not holding one is the point. It is
-    /// valid only until {@link Dispose}.</para>
+    /// valid only until <see cref="Dispose"/>.</para>
     /// </summary>
     public ReadOnlySpan<char> Password =>
         password is not null
