@@ -44,7 +44,7 @@ public sealed class AdminPipeServer : BackgroundService
         this.handler = handler;
         this.logger = logger;
         // The service and the console must agree on this name.
-        this.pipeName = pipeName ?? "BelteRia.Admin";
+        this.pipeName = pipeName ?? AdminChannel.PipeName;
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -53,23 +53,23 @@ public sealed class AdminPipeServer : BackgroundService
         try
         {
             group = LocalGroups.Ensure(
-                "BelteRia Admins",
-                "Members may administer BelteRia through the management console.");
+                AdminChannel.AdminGroupName,
+                AdminChannel.AdminGroupDescription);
 
             this.logger.LogInformation(
                 "Administrative group \"{Group}\" resolved to {Sid}.",
-                "BelteRia Admins",
+                AdminChannel.AdminGroupName,
                 group.Value);
 
             // Runs before the membership is listed, so the log below includes a newly added domain
             // administrators entry.
             this.EnrollDomainAdministrators();
 
-            var members = LocalGroups.Members("BelteRia Admins");
+            var members = LocalGroups.Members(AdminChannel.AdminGroupName);
             
             this.logger.LogInformation(
                 "Administrative group \"{Group}\" has {Count} direct member(s): {Members}.",
-                "BelteRia Admins",
+                AdminChannel.AdminGroupName,
                 members.Count,
                 string.Join(", ", members.Select(sid => sid.Value)));
         }
@@ -80,7 +80,7 @@ public sealed class AdminPipeServer : BackgroundService
             // whole service would be a worse outcome for no gain.
             this.logger.LogError(ex,
                 "Could not provision the administrative group \"{Group}\". The management console will not be able to connect.",
-                "BelteRia Admins");
+                AdminChannel.AdminGroupName);
 
             // Ends only the listener. The host and other services keep running.
             return;
@@ -165,13 +165,13 @@ public sealed class AdminPipeServer : BackgroundService
 
             // Logged only when AddMember reports true. A service start that finds the member
             // already present stays quiet.
-            if (LocalGroups.AddMember("BelteRia Admins", sid))
+            if (LocalGroups.AddMember(AdminChannel.AdminGroupName, sid))
             {
                 this.logger.LogInformation(
                     "Domain administrators ({Sid}) were added to the administrative group \"{Group}\". " +
                     "They may administer the product from the next logon on.",
                     sid.Value,
-                    "BelteRia Admins");
+                    AdminChannel.AdminGroupName);
             }
         }
         catch (Exception ex)
@@ -179,7 +179,7 @@ public sealed class AdminPipeServer : BackgroundService
             this.logger.LogWarning(ex,
                 "Could not make the domain administrators members of \"{Group}\". " +
                 "Administration stays available to whoever is already in the group.",
-                "BelteRia Admins");
+                AdminChannel.AdminGroupName);
         }
     }
 

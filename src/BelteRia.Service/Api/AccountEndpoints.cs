@@ -38,7 +38,7 @@ public static class AccountEndpoints
 
         var account = endpoints
             .MapGroup("/api/account")
-            .RequireRateLimiting("portal-session");
+            .RequireRateLimiting(PortalEndpoints.SessionRateLimitPolicy);
 
         account.MapGet("/", DescribeAsync);
 
@@ -171,9 +171,9 @@ public static class AccountEndpoints
             var now = time.GetUtcNow();
             var step = TimeBasedOneTimePassword.StepAt(now);
 
-            // A null or missing code goes to TryVerify after the Trim. The final argument of 1 is
+            // A null or missing code goes to TryVerify after the Trim. The final argument is
             // the step window passed to it, and acceptedStep is the step that actually matched.
-            if (!TimeBasedOneTimePassword.TryVerify(secret, request.Code?.Trim(), step, out var acceptedStep, 1))
+            if (!TimeBasedOneTimePassword.TryVerify(secret, request.Code?.Trim(), step, out var acceptedStep, TimeBasedOneTimePassword.DefaultTolerance))
             {
                 logger.LogWarning(
                     "The enrolment code presented by {Account} ({Sid}) does not match the secret that was offered. The enrolment was not recorded.",
