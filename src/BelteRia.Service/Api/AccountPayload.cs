@@ -1,116 +1,99 @@
-using System.Text.Json;
+using System.Buffers;
 
 namespace BelteRia.Service.Api;
 
-public sealed partial class AccountPayload
+/// <summary>
+/// A decoded account request. Both passwords are kept as character arrays rather than strings; the caller
+/// owns this and disposes it once the request is answered.
+/// </summary>
+public sealed partial class AccountPayload : IDisposable
 {
-    /// <summary>
-    /// Parses an account request as <see cref="LoginPayload"/> parses a login: the passwords are copied
-    /// straight into character arrays and never become strings; unknown properties are read past.
-    /// </summary>
-    /// <returns><c>null</c> when the body is not an object, is malformed, or carries a password that is not a string.</returns>
-    private static AccountPayload? Parse(ReadOnlySpan<byte> json)
+    /// <summary>The largest body an account request may carry.</summary>
+    public const int MaxBodyBytes = 4 * 1024;
+
+    private char[]? currentPassword;
+    private char[]? newPassword;
+    private int currentLength;
+    private int newLength;
+
+    private AccountPayload(string? code, char[]? currentPassword, int currentLength, char[]? newPassword, int newLength)
     {
-        string? code = null;
-        char[]? current = null, replacement = null;
-        int currentLength = 0, replacementLength = 0;
+        this.Code = code;
+        this.currentPassword = currentPassword;
+        this.currentLength = currentLength;
+        this.newPassword = newPassword;
+        this.newLength = newLength;
+    }
+
+    /// <summary>The code of an enrolment confirmation; <c>null</c> on a password change.</summary>
+    public string? Code { get; }
+
+    /// <summary>The current password; empty on an enrolment call.</summary>
+    public ReadOnlySpan<char> CurrentPassword => this.currentPassword is null ? default : this.currentPassword.AsSpan(0, this.currentLength);
+
+    /// <summary>The new password; empty on an enrolment call.</summary>
+    public ReadOnlySpan<char> NewPassword => this.newPassword is null ? default : this.newPassword.AsSpan(0, this.newLength);
+
+    /// <summary>
+    /// Reads at most <see cref="MaxBodyBytes"/> and decodes a request, or returns <c>null</c> when the body
+    /// is empty, oversized, or cannot be decoded.
+    /// </summary>
+    public static async Task<AccountPayload?> ReadAsync(Stream body, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(body);
+
+        // One byte more than the limit is rented so that an oversized body can be detected by
+        // filling past MaxBodyBytes. The pool may return a larger array, so reading stops at
+        // buffer.Length, not at MaxBodyBytes plus one.
+        var buffer = ArrayPool<byte>.Shared.Rent(MaxBodyBytes + 1);
+        var filled = 0;
 
         try
         {
-            var reader = new Utf8JsonReader(json, new JsonReaderOptions
+            while (filled < buffer.Length)
             {
-                CommentHandling = JsonCommentHandling.Skip,
-                AllowTrailingCommas = true,
-            });
+                var read = await body.ReadAsync(buffer.AsMemory(filled), cancellationToken).ConfigureAwait(false);
 
-            if (!reader.Read() || reader.TokenType != JsonTokenType.StartObject)
+                if (read == 0)
+                {
+                    break;
+                }
+
+                filled += read;
+            }
+
+            // An empty body and any body longer than 4096 bytes are both rejected without parsing.
+            if (filled == 0 || filled > MaxBodyBytes)
             {
                 return null;
             }
 
-            while (reader.Read() && reader.TokenType != JsonTokenType.EndObject)
-            {
-                if (reader.TokenType != JsonTokenType.PropertyName)
-                {
-                    return null;
-                }
-
-                var isCode = reader.ValueTextEquals("code");
-                var isCurrent = reader.ValueTextEquals("currentPassword");
-                var isNew = reader.ValueTextEquals("newPassword");
-
-                if (!reader.Read())
-                {
-                    return null;
-                }
-
-                if (isCurrent || isNew)
-                {
-                    if (reader.TokenType != JsonTokenType.String)
-                    {
-                        return null;
-                    }
-
-                    if (isCurrent)
-                    {
-                        currentLength = CopySecret(ref reader, ref current);
-                    }
-                    else
-                    {
-                        replacementLength = CopySecret(ref reader, ref replacement);
-                    }
-                }
-                else if (isCode)
-                {
-                    code = reader.TokenType == JsonTokenType.String ? reader.GetString() : null;
-                }
-                else
-                {
-                    reader.Skip();
-                }
-            }
-
-            var result = new AccountPayload(
-                string.IsNullOrWhiteSpace(code) ? null : code,
-                current,
-                currentLength,
-                replacement,
-                replacementLength);
-
-            // Ownership of both arrays passed to the payload.
-            current = replacement = null;
-
-            return result;
-        }
-        catch (JsonException)
-        {
-            return null;
+            return Parse(buffer.AsSpan(0, filled));
         }
         finally
         {
-            if (current is not null)
-            {
-                Array.Clear(current);
-            }
-
-            if (replacement is not null)
-            {
-                Array.Clear(replacement);
-            }
+            // Only the filled prefix is cleared before the array goes back to the shared pool,
+            // because the bytes beyond it were never written by this read.
+            Array.Clear(buffer, 0, filled);
+            ArrayPool<byte>.Shared.Return(buffer);
         }
     }
 
-    /// <summary>Copies the current string token into a fresh array, erasing any earlier copy first.</summary>
-    private static int CopySecret(ref Utf8JsonReader reader, ref char[]? target)
+    /// <summary>Zeroes both passwords. Safe to call more than once.</summary>
+    public void Dispose()
     {
-        if (target is not null)
+        if (this.currentPassword is not null)
         {
-            Array.Clear(target);
+            Array.Clear(this.currentPassword);
+            this.currentPassword = null;
+            this.currentLength = 0;
         }
 
-        // The encoded length bounds the decoded one; a multi-segment token has an empty ValueSpan.
-        target = new char[reader.HasValueSequence ? checked((int)reader.ValueSequence.Length) : reader.ValueSpan.Length];
-
-        return reader.CopyString(target);
+        if (this.newPassword is not null)
+        {
+            Array.Clear(this.newPassword);
+            this.newPassword = null;
+            this.newLength = 0;
+        }
     }
 }
