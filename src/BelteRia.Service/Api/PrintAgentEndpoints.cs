@@ -59,7 +59,7 @@ public static class PrintAgentEndpoints
         var machineName = (request.MachineName ?? string.Empty).Trim();
         // The machine name goes through the same rule as printer names; any result other than the
         // default value is a rejection.
-        if (BelteRia.Printing.Protocol.PrinterNameRule.Evaluate(machineName) != default)
+        if (PrinterNameRule.Evaluate(machineName) != default)
         {
             logger.LogWarning("Print agent enrollment from {Origin} refused: the machine name is missing or not acceptable.", origin);
             return Results.BadRequest(new { error = "invalid-machine-name" });
