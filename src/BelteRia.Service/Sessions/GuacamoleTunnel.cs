@@ -63,7 +63,7 @@ public sealed class GuacamoleTunnel
         WebSocket socket,
         Stream engine,
         string connectionId,
-        int statusWhenCancelled = 512,
+        int statusWhenCancelled = GuacamoleStatus.ServerError,
         SessionPrintBinding? printBinding = null,
         CancellationToken cancellationToken = default)
     {
@@ -137,14 +137,14 @@ public sealed class GuacamoleTunnel
 
     /// <summary>
     /// Only EngineMalformed and an unknown outcome differ from what their names suggest: the former
-    /// always maps to 512, the latter to success.
+    /// always maps to <see cref="GuacamoleStatus.ServerError"/>, the latter to success.
     /// </summary>
     private static int StatusOf(RelayOutcome outcome, int statusWhenCancelled) => outcome switch
     {
         RelayOutcome.EngineClosed => GuacamoleStatus.Success,
         RelayOutcome.Cancelled => statusWhenCancelled,
         RelayOutcome.ClientMisbehaved => GuacamoleStatus.ClientBadRequest,
-        RelayOutcome.EngineMalformed => 512,
+        RelayOutcome.EngineMalformed => GuacamoleStatus.ServerError,
         _ => GuacamoleStatus.Success,
     };
 
@@ -168,7 +168,7 @@ public sealed class GuacamoleTunnel
             GuacamoleStatus.ClientForbidden => WebSocketCloseStatus.PolicyViolation,
 
             GuacamoleStatus.Success or
-            523 => WebSocketCloseStatus.NormalClosure,
+            GuacamoleStatus.SessionClosed => WebSocketCloseStatus.NormalClosure,
 
             _ => WebSocketCloseStatus.InternalServerError,
         };
