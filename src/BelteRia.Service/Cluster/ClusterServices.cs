@@ -124,7 +124,7 @@ public sealed class ClusterSeatRegistry
 /// <remarks>A node does not hold a second factor's secret: the control node does, so verifying one is a call, not a table read. If that call does not
 /// get through, the decision is made by the pure <see cref="ControlNodeOutageRule"/>: an administrator of this machine proceeds on the account's
 /// password alone, and loudly; anyone else is refused.</remarks>
-public sealed class ClusterSecondFactorGate(IControlNodeClient controlNode, ILocalAdministrators administrators, Microsoft.Extensions.Logging.ILogger<ClusterSecondFactorGate> logger)
+public sealed class ClusterSecondFactorGate(IControlNodeClient controlNode, ILocalAdministrators administrators, ILogger<ClusterSecondFactorGate> logger)
     : ISecondFactorGate
 {
     public async Task<SecondFactorVerdict> InspectAsync(WindowsAccount account, string? code, CancellationToken cancellationToken = default)

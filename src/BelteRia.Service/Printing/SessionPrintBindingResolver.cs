@@ -255,7 +255,7 @@ public sealed class SessionPrintRouter
 
                 try
                 {
-                    await sendToBrowser((ReadOnlyMemory<byte>)job.Raw.ToArray(), cancellationToken)
+                    await sendToBrowser(job.Raw.ToArray(), cancellationToken)
                         .ConfigureAwait(false);
                 }
                 catch (Exception delivery)

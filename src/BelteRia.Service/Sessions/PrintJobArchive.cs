@@ -36,7 +36,7 @@ internal sealed class PrintJobArchive : IDisposable
     /// </summary>
     public void Open(string streamIndex, string? name) => open[streamIndex] = new Collecting(name);
 
-    public void Append(string streamIndex, System.ReadOnlySpan<byte> base64)
+    public void Append(string streamIndex, ReadOnlySpan<byte> base64)
     {
         // Unknown stream indexes and jobs already abandoned are ignored, so one bad blob stops all
         // further accumulation for that job.
@@ -51,7 +51,7 @@ internal sealed class PrintJobArchive : IDisposable
             // characters that are not a full group. For example, 10 input bytes give a 10 / 4 * 3
             // + 3 = 9-byte buffer.
             var bytes = new byte[(base64.Length / 4 * 3) + 3];
-            if (!System.Convert.TryFromBase64Chars(AsChars(base64), bytes, out var written))
+            if (!Convert.TryFromBase64Chars(AsChars(base64), bytes, out var written))
             {
                 job.Overflowed = true;
                 logger.LogWarning(
@@ -74,7 +74,7 @@ internal sealed class PrintJobArchive : IDisposable
 
             job.Data.Write(bytes, 0, written);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             job.Overflowed = true;
             logger.LogWarning(
@@ -103,14 +103,14 @@ internal sealed class PrintJobArchive : IDisposable
 
             try
             {
-                System.IO.Directory.CreateDirectory(this.directory);
-                var stamp = System.DateTimeOffset.UtcNow
+                Directory.CreateDirectory(this.directory);
+                var stamp = DateTimeOffset.UtcNow
                     .ToString("yyyyMMdd-HHmmss-fff", System.Globalization.CultureInfo.InvariantCulture);
 
                 // The millisecond UTC stamp keeps file names apart; two jobs with the same
                 // sanitised name closed in the same millisecond would share a path.
-                var path = System.IO.Path.Combine(this.directory, stamp + "-" + Safe(job.Name));
-                System.IO.File.WriteAllBytes(path, job.Data.ToArray());
+                var path = Path.Combine(this.directory, stamp + "-" + Safe(job.Name));
+                File.WriteAllBytes(path, job.Data.ToArray());
 
                 logger.LogInformation(
                     "Session {ConnectionId}: saved a {Bytes}-byte copy of print job \"{Name}\" to {Path} for diagnosis.",
@@ -119,7 +119,7 @@ internal sealed class PrintJobArchive : IDisposable
                     job.Name ?? "(sem nome)",
                     path);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 logger.LogWarning(
                     ex,
@@ -160,14 +160,14 @@ internal sealed class PrintJobArchive : IDisposable
         }
 
         var safe = builder.ToString();
-        return safe.EndsWith(".pdf", System.StringComparison.OrdinalIgnoreCase) ? safe : safe + ".pdf";
+        return safe.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) ? safe : safe + ".pdf";
     }
 
     /// <summary>
     /// Base64 travels as ASCII, so widening to chars is exact for the bytes
     /// the codec can have produced.
     /// </summary>
-    private static System.ReadOnlySpan<char> AsChars(System.ReadOnlySpan<byte> ascii)
+    private static ReadOnlySpan<char> AsChars(ReadOnlySpan<byte> ascii)
     {
         var chars = new char[ascii.Length];
         for (var index = 0; index < ascii.Length; index++)
@@ -178,21 +178,21 @@ internal sealed class PrintJobArchive : IDisposable
         return chars;
     }
 
-    private sealed class Collecting : System.IDisposable
+    private sealed class Collecting : IDisposable
     {
 #pragma warning disable CA2213 // Disposed by the owning archive: it iterates its own collection.
-        private readonly System.IO.MemoryStream data;
+        private readonly MemoryStream data;
 #pragma warning restore CA2213
 
         public Collecting(string? name)
         {
             this.Name = name;
-            this.data = new System.IO.MemoryStream();
+            this.data = new MemoryStream();
         }
 
         public string? Name { get; }
 
-        public System.IO.MemoryStream Data => this.data;
+        public MemoryStream Data => this.data;
 
         public bool Overflowed { get; set; }
 

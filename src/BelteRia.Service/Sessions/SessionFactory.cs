@@ -157,7 +157,7 @@ public sealed class SessionFactory
                                 PrincipalSid = account.Sid,
                                 ProgramPath = resource.InitialProgram,
                                 StartMaximized = resource.StartMaximized,
-                                IssuedAtUtc = System.DateTimeOffset.UtcNow,
+                                IssuedAtUtc = DateTimeOffset.UtcNow,
                             },
                             cancellationToken)
                         .ConfigureAwait(false);
@@ -175,7 +175,7 @@ public sealed class SessionFactory
                             {
                                 PrincipalSid = account.Sid,
                                 ProgramPath = null,
-                                IssuedAtUtc = System.DateTimeOffset.UtcNow,
+                                IssuedAtUtc = DateTimeOffset.UtcNow,
                             },
                             cancellationToken)
                         .ConfigureAwait(false);
@@ -256,7 +256,7 @@ public sealed class SessionFactory
                         ResourceName = resource.Name,
                         GrantedBySid = decision.GrantedBySid,
                         ClientAddress = clientAddress,
-                        StartedAtUtc = System.DateTimeOffset.UtcNow,
+                        StartedAtUtc = DateTimeOffset.UtcNow,
                         InteractiveSessionTag = interactiveSessionTag,
                     },
                 };
