@@ -124,11 +124,11 @@ public sealed class InteractiveSessionCloser
             return 0;
         }
 
-        var withThatName = enumerated
+        var matching = enumerated
             .Where(session => Matches(session, accountSid, opened))
             .ToList();
 
-        if (withThatName.Count == 0)
+        if (matching.Count == 0)
         {
             logger.LogInformation(
                 "No interactive session of {Sid} matched {Sessions}; {Enumerated} session(s) were enumerated. Nothing to log off.",
@@ -140,7 +140,7 @@ public sealed class InteractiveSessionCloser
         }
 
         var loggedOff = 0;
-        foreach (var session in withThatName)
+        foreach (var session in matching)
         {
             try
             {

@@ -40,7 +40,7 @@ internal sealed class PrintJobArchive : IDisposable
     {
         // Unknown stream indexes and jobs already abandoned are ignored, so one bad blob stops all
         // further accumulation for that job.
-        if (!open.TryGetValue(streamIndex, out var job) || job.Overflowed)
+        if (!open.TryGetValue(streamIndex, out var job) || job.Abandoned)
         {
             return;
         }
@@ -53,7 +53,7 @@ internal sealed class PrintJobArchive : IDisposable
             var bytes = new byte[(base64.Length / 4 * 3) + 3];
             if (!Convert.TryFromBase64Chars(AsChars(base64), bytes, out var written))
             {
-                job.Overflowed = true;
+                job.Abandoned = true;
                 logger.LogWarning(
                     "Session {ConnectionId}: a print blob was not valid base64 and the diagnostic copy of this job was abandoned.",
                     this.connectionId);
@@ -63,7 +63,7 @@ internal sealed class PrintJobArchive : IDisposable
 
             if (job.Data.Length + written > MaximumBytes)
             {
-                job.Overflowed = true;
+                job.Abandoned = true;
                 logger.LogWarning(
                     "Session {ConnectionId}: a print job exceeded {Limit} bytes and its diagnostic copy was abandoned. The job itself was delivered.",
                     this.connectionId,
@@ -76,7 +76,7 @@ internal sealed class PrintJobArchive : IDisposable
         }
         catch (Exception ex)
         {
-            job.Overflowed = true;
+            job.Abandoned = true;
             logger.LogWarning(
                 ex,
                 "Session {ConnectionId}: could not accumulate a print blob for diagnosis.",
@@ -96,7 +96,7 @@ internal sealed class PrintJobArchive : IDisposable
         using (job)
         {
             // Abandoned or empty jobs write no file.
-            if (job.Overflowed || job.Data.Length == 0)
+            if (job.Abandoned || job.Data.Length == 0)
             {
                 return;
             }
@@ -194,7 +194,7 @@ internal sealed class PrintJobArchive : IDisposable
 
         public MemoryStream Data => this.data;
 
-        public bool Overflowed { get; set; }
+        public bool Abandoned { get; set; }
 
         public void Dispose() => this.data.Dispose();
     }
