@@ -73,11 +73,11 @@ internal static class PrerequisiteCheck
         // enabled installs cleanly and then cannot serve a single session.
         if (CanConnect(IPAddress.Loopback, rdpPort))
         {
-            // Only a warning, since Remote Desktop can be enabled after installation.
             Pass($"The local RDP service is listening on port {rdpPort}.");
         }
         else
         {
+            // Only a warning, since Remote Desktop can be enabled after installation.
             Warn($"Nothing is listening on local TCP port {rdpPort}. BelteRia " +
                  "publishes this host's own RDP, so no session will open until Remote Desktop is enabled.");
         }
@@ -275,9 +275,7 @@ internal static class PrerequisiteCheck
                 }
 
                 var fields = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                // The suffix match uses the colon as well, so port 443 does not match 8443 but
-                // ends-with can still match a longer port ending in :443 only if the whole text
-                // matches.
+                // The suffix match uses the colon as well, so port 443 does not match 8443.
                 if (fields.Length >= 5
                     && fields[1].EndsWith(marker, StringComparison.Ordinal)
                     && int.TryParse(fields[^1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var processId))

@@ -310,7 +310,7 @@ public sealed class GuacdSupervisor(
         start.Environment["PATH"] = string.Concat(directory, Path.PathSeparator, system);
 
         // Without this the engine exits code 1 before printing its port ("Fatal error
-        // when initializing modules" — BlankScreen.md finding 1).
+        // when initializing modules").
         var parent = Path.GetDirectoryName(directory);
         // An engine at a drive root has no parent directory, and the modules variable is then left
         // unset.

@@ -1,17 +1,15 @@
 namespace BelteRia.Service.Sessions;
 
 /// <summary>
-/// A connection's attachment to a resource — an SSH shell today. Minted when
-/// the shell is spawned (or, for Guacamole, when the host signals the first
-/// frame on the screen-share pipe) and dropped when that attachment ends.
+/// A connection's attachment to a resource. Minted when the engine accepts
+/// the connection and dropped when that attachment ends.
 ///
 /// <para>
 /// This is deliberately thin: identity (account + resource), the
-/// transport metadata the troubleshooting conversation names, and the Session 1
-/// routing hint. It is <b>not</b> where transport identity lives — the returned
+/// transport metadata, and the interactive-session tag. It is <b>not</b> where
+/// transport identity lives — the returned
 /// <see cref="ConnectionId"/> is only an index into the registry; the
-/// authoritative handle for reaching the conversation is the mode-specific one
-/// (host stream for SSH/Guacamole, helper connection for desktop streaming).
+/// authoritative handle for reaching the session is the engine's stream.
 /// </para>
 ///
 /// <para>
@@ -22,9 +20,7 @@ namespace BelteRia.Service.Sessions;
 public sealed record ActiveSession
 {
     /// <summary>
-    /// The registry id: minted by the authorize gate for SSH/Guacamole
-    /// attachments, and — for desktop-streaming — the helper connection's own
-    /// id.
+    /// The registry id: the engine's own id for the connection.
     /// </summary>
     public required string ConnectionId { get; init; }
 
@@ -50,8 +46,8 @@ public sealed record ActiveSession
     public required DateTimeOffset StartedAtUtc { get; init; }
 
     /// <summary>
-    /// Session 1 topology routing: the token the pipe-spawning surfaces
-    /// (shell, other-user RDP launch) hand to the in-session helper.
+    /// The tag the engine sends as the RDP client name, by which the Windows
+    /// session the connection produces is found.
     /// </summary>
     public string? InteractiveSessionTag { get; init; }
 
