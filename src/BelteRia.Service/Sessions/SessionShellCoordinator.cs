@@ -223,9 +223,9 @@ public sealed class SessionShellCoordinator
     /// </summary>
     private async Task<IReadOnlySet<string>> SidsWithDirectApplicationGrantAsync(CancellationToken cancellationToken)
     {
-        var applicationResources = await this.resources.ListAsync(cancellationToken).ConfigureAwait(false);
+        var published = await this.resources.ListAsync(cancellationToken).ConfigureAwait(false);
         // Null entries, non-application kinds and disabled resources are all excluded.
-        var applicationResourceIds = applicationResources
+        var applicationResourceIds = published
             .Where(resource => resource is not null && resource.Kind == ResourceKind.Application && resource.IsEnabled)
             .Select(resource => resource.Id)
             .ToHashSet();
